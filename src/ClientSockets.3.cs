@@ -367,7 +367,7 @@ namespace ClientService
             catch (Exception ex)
             {
                 AppendBrokerRegistrationLog("ClientSockets.SendPacketAsync", "failed | originalCommand=" + SafeLogText(originalCommand, 120) + " | useDataChannel=" + useDataChannel + " | error=" + DescribeException(ex) + " | " + DescribeSocketState(useDataChannel));
-                SeltaNixLog.Error("ClientSockets.SendPacketAsync", "broker packet send failed | command=" + SafeLogText(originalCommand, 120) + " | channel=" + (useDataChannel ? "data" : "control"), ex);
+                RemoteViewerLog.Error("ClientSockets.SendPacketAsync", "broker packet send failed | command=" + SafeLogText(originalCommand, 120) + " | channel=" + (useDataChannel ? "data" : "control"), ex);
                 throw;
             }
         }
@@ -451,7 +451,7 @@ namespace ClientService
             catch (Exception ex)
             {
                 AppendBrokerRegistrationLog("ClientSockets.ReRegisterAsync", "failed | error=" + DescribeException(ex));
-                SeltaNixLog.Error("ClientSockets.ReRegisterAsync", "Broker re-registration failed", ex);
+                RemoteViewerLog.Error("ClientSockets.ReRegisterAsync", "Broker re-registration failed", ex);
             }
         }
 
@@ -547,7 +547,7 @@ namespace ClientService
         /// </summary>
         public void Start()
         {
-            SeltaNixLog.Info("ClientSockets.Start", "broker connection worker starting");
+            RemoteViewerLog.Info("ClientSockets.Start", "broker connection worker starting");
             lock (_lifecycleLock)
             {
                 AppendBrokerRegistrationLog("ClientSockets.Start", "called | socketsNull=" + (_sockets == null) + " | socketsCompleted=" + (_sockets != null && _sockets.IsCompleted));

@@ -343,7 +343,7 @@ namespace ClientService
                 return false;
             }
 
-            bool changedSettings = (result.StandardOutput ?? String.Empty).IndexOf("CHANGED", StringComparison.OrdinalIgnoreCase) >= 0;
+            bool changedSettings = String.Equals((result.StandardOutput ?? String.Empty).Trim(), "CHANGED", StringComparison.OrdinalIgnoreCase);
             if (changedSettings)
             {
                 RemoteViewerLog.Info("WindowsWakeCapabilityManager",
