@@ -1,10 +1,10 @@
 /*
  * Forwards a technician's screen commands over local named pipes to the session App or the session
  * Helper, and holds the records for screen viewers, cached receiver capabilities and device-list
- * rows. RouteScreenInputAsync is the entry point for input. Ordinary input goes to the host pinned
- * for that technician. LOCK is first sent to both hosts and then switches the active host to
- * Helper. Each pipe send opens its own short-lived connection. Failures are traced and swallowed,
- * but cancellation always reaches the caller.
+ * rows. RouteScreenInputInternalAsync is the entry point for input. Ordinary input goes to the
+ * host pinned for that technician. LOCK is first sent to both hosts and then switches the active
+ * host to Helper. Each pipe send opens its own short-lived connection. Failures are traced and
+ * swallowed, but cancellation always reaches the caller.
  */
 using System;
 using System.Collections.Concurrent;
@@ -180,9 +180,9 @@ namespace ClientService
         /// fast Helper switch, in that order. Only OperationCanceledException escapes; every other
         /// failure is traced and swallowed.
         /// </summary>
-        private async Task RouteScreenInputAsync(
-            string subCommand,
+        private async Task RouteScreenInputInternalAsync(
             string techId,
+            string subCommand,
             string command,
             CancellationToken ct)
         {
@@ -285,12 +285,9 @@ namespace ClientService
                 RefreshWindowsState("screen-lock-command-fast-secure-desktop-ready");
                 ForceSessionHelperForSecureDesktop(TimeSpan.FromSeconds(90));
                 EnsureSessionHelperRunning();
-                // Moves the active host to Helper with a refresh from the session manager. An
-                // exception here reaches the outer LOCK catch.
-                await SwitchActiveScreenHostCoreAsync(
-                    useHelperHost: true,
-                    ct: ct,
-                    refreshFromSessionManager: true).ConfigureAwait(false);
+                // Moves the active host to Helper; the coordinator refreshes the session state
+                // itself. An exception here reaches the outer LOCK catch.
+                await SwitchActiveScreenHostCoreAsync(true, ct, true).ConfigureAwait(false);
             };
 
             // Routes to the host recorded for this technician. With no techId or no viewer record,

@@ -54,7 +54,7 @@ namespace ClientService
                     await pipe.WaitForConnectionAsync(ct).ConfigureAwait(false);
                     // The handler task is not awaited, so the loop goes back to accepting at once,
                     // and the handler's exceptions surface only on the discarded task.
-                    _ = Task.Run(async () => await HandlePipeConnectionAsync(pipe, ct), ct);
+                    _ = Task.Run(async () => await HandleAppPipeConnectionAsync(pipe, ct), ct);
                 }
                 catch (OperationCanceledException) 
                 { 

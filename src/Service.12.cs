@@ -33,7 +33,7 @@ namespace ClientService
         /// The final host lives in useHelper, which may be overridden to true below.
         /// requestedUseHelper keeps the caller's value and is used only in trace text.
         /// </summary>
-        private async Task SwitchActiveScreenHostCoreAsync(bool useHelper, bool forceStartRequestedHost, CancellationToken ct)
+        private async Task SwitchActiveScreenHostCoreAsync(bool useHelper, CancellationToken ct, bool forceStartRequestedHost = false)
         {
             // This coordinator is the single place where screen hosts change. A forced start is skipped when the
             // same viewer is already running on the same requested host and desktop, which avoids duplicate

@@ -9,9 +9,6 @@
  * and the last ReceiverCapabilities payload live in dictionaries guarded by _stateSync, so every
  * read and write of them takes that lock.
  */
-using ClientService.DirectoryManagers;
-using ClientService.RemoteViewer;
-using ClientService.RemoteViewer.Screen.Windows.ScreenshotProviders;
 using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
@@ -25,7 +22,6 @@ using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static ClientService.VersionInfo;
 
 namespace ClientService
 {

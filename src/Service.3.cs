@@ -109,11 +109,12 @@ namespace ClientService
 
 		/// <summary>
 		/// Single send path for per-viewer traffic. It picks the helper or app variant and
-		/// optionally the retrying one, traces SEND, SENT, CANCELLED or FAILED, and always
-		/// rethrows, so callers see every failure. Mouse-move commands skip every trace but are
-		/// sent the same way, which keeps high-rate input out of the log.
+		/// optionally the retrying one, traces SEND, SENT, CANCELLED or FAILED, and rethrows
+		/// failures unless bestEffortFail is set or throwOnFailure is cleared. Mouse-move commands
+		/// skip every trace but are sent the same way, which keeps high-rate input out of the log.
+		/// suppressTechnicianViewerRefresh and forceStartRequestedHost change nothing here.
 		/// </summary>
-		private async Task SendPipeCommandToScreenHostAsync(string command, bool useHelper, CancellationToken ct, bool withRetry)
+		private async Task SendPipeCommandToScreenHostAsync(string command, bool useHelper, CancellationToken ct, bool withRetry = true, bool suppressTechnicianViewerRefresh = false, bool logSuccessfulSend = true, bool bestEffortFail = false, bool throwOnFailure = true, bool forceStartRequestedHost = false)
 		{
 			string targetHost = useHelper ? "Helper" : "App";
 			bool isMouseMoveCommand = IsSessionHelperMouseMoveCommand(command);
@@ -132,7 +133,7 @@ namespace ClientService
 						await SendPipeCommandToSessionHelperWithRetryAsync(command, ct, 20, SlowSessionHelperPipeStageTraceMs).ConfigureAwait(false);
 					else
 						await SendPipeCommandToSessionHelperAsync(command, ct).ConfigureAwait(false);
-					if (!isMouseMoveCommand)
+					if (!isMouseMoveCommand && logSuccessfulSend)
 					{
 						TraceScreenRoute("SendPipeCommandToScreenHostAsync", "SENT to Helper | withRetry=" + withRetry.ToString() + " | " + DescribePipeCommandForScreenRouteTrace(command));
 					}
@@ -143,7 +144,7 @@ namespace ClientService
 						await SendPipeCommandToAppWithRetryAsync(command, ct, 20, SlowSessionHelperPipeStageTraceMs, 3000, SessionHelperStartupGraceMs).ConfigureAwait(false);
 					else
 						await SendPipeCommandToAppAsync(command, ct).ConfigureAwait(false);
-					if (!isMouseMoveCommand)
+					if (!isMouseMoveCommand && logSuccessfulSend)
 					{
 						TraceScreenRoute("SendPipeCommandToScreenHostAsync", "SENT to App | withRetry=" + withRetry.ToString() + " | " + DescribePipeCommandForScreenRouteTrace(command));
 					}
@@ -163,7 +164,8 @@ namespace ClientService
 				{
 					TraceScreenRoute("SendPipeCommandToScreenHostAsync", "FAILED sending to " + targetHost + " | withRetry=" + withRetry.ToString() + " | error=" + ex.GetType().FullName + ": " + ex.Message + " | " + DescribePipeCommandForScreenRouteTrace(command));
 				}
-				throw;
+				if (throwOnFailure && !bestEffortFail)
+					throw;
 			}
 		}
 

@@ -448,7 +448,7 @@ namespace ClientService
             }
         }
 
-        private static string GetServiceDisplayVersion()
+        internal static string GetServiceDisplayVersion()
         {
             Assembly assembly = typeof(Service).Assembly;
             AssemblyInformationalVersionAttribute informational = assembly

@@ -40,7 +40,7 @@ namespace ClientService
         /// through the pipe argument, which is used only for client impersonation in the Cad
         /// branch.
         /// </summary>
-        private async Task ProcessAppPipeCommandAsync(NamedPipeServerStream pipe, string command, CancellationToken ct)
+        internal async Task ProcessAppPipeCommandAsync(NamedPipeServerStream pipe, string command, CancellationToken ct)
         {
             // Fields are separated by U+001F. An empty command still yields one empty field, so
             // commandType becomes empty and matches no branch.
@@ -398,7 +398,7 @@ namespace ClientService
                         profile.Email,
                         profile.Password,
                         profile.Company_Guid,
-                        requestId,
+                        requestedClientId,
                         GetUsablePortalSessionToken(profile),
                         ct).ConfigureAwait(false);
                 }
@@ -408,7 +408,7 @@ namespace ClientService
                 }
                 catch (Exception ex)
                 {
-                    RemoteViewerLog.Error("Service.WakeDevice", "Wake-on-LAN request failed | requestedClientId=" + requestId, ex);
+                    RemoteViewerLog.Error("Service.WakeDevice", "Wake-on-LAN request failed | requestedClientId=" + requestedClientId, ex);
                     // A failure before any result arrives is reported with flag 0 and status
                     // service_unavailable.
                     await SendPipeCommandToAppAsync(

@@ -557,8 +557,8 @@ namespace ClientService
         }
 
         /// <summary>
-        /// Runs until ct is cancelled: it sleeps six hours, checks wake configuration without
-        /// changing network adapters, logs the result and re-registers the sockets.
+        /// Runs until ct is cancelled: it sleeps six hours, rebuilds the wake configuration without
+        /// restarting network adapters, logs the result and re-registers the sockets.
         /// </summary>
         private async Task WakeConfigurationMonitorLoopAsync(CancellationToken ct)
         {
@@ -569,7 +569,7 @@ namespace ClientService
                     // The delay comes first, so the first check runs six hours after the loop
                     // starts, not at once.
                     await Task.Delay(TimeSpan.FromHours(6), ct).ConfigureAwait(false);
-                    WindowsWakeCapabilitySnapshot snapshot = WindowsWakeCapabilityManager.EnsureConfiguredAndRefresh(refreshNativeEvidence: true, changeNetworkAdapters: false);
+                    WindowsWakeCapabilitySnapshot snapshot = WindowsWakeCapabilityManager.EnsureConfiguredAndRefresh(force: true, allowAdapterRestart: false);
                     RemoteViewerLog.Info("Service.WakeConfigurationMonitorLoopAsync", "periodic network wake capability verification completed | changed=" + snapshot.AnyConfigurationChanges + " | errors=" + snapshot.Errors.Count);
                     if (_clientSockets != null)
                         await _clientSockets.ReRegisterAsync(ct).ConfigureAwait(false);

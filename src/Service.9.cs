@@ -214,8 +214,8 @@ namespace ClientService
 
             // Each loop gets _cts.Token both as its argument and as the Task.Run token. OnStop
             // later waits on these Task fields, with names matched by position.
-            _namedPipe = Task.Run(() => HandleAppCommands(_cts.Token), _cts.Token);
-            _screenNamedPipe = Task.Run(() => HandleScreenPipeCommands(_cts.Token), _cts.Token);
+            _namedPipe = Task.Run(() => PipeListenerLoopAsync(_cts.Token), _cts.Token);
+            _screenNamedPipe = Task.Run(() => ScreenPipeListenerLoopAsync(_cts.Token), _cts.Token);
             _appLifecycle = Task.Run(() => HandleAppLifeCycle(_cts.Token), _cts.Token);
             _stateMonitor = Task.Run(() => StateMonitorLoopAsync(_cts.Token), _cts.Token);
             _wakeConfigurationMonitor = Task.Run(() => WakeConfigurationMonitorLoopAsync(_cts.Token), _cts.Token);

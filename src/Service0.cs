@@ -85,7 +85,7 @@ namespace ClientService
 
                     // Force-sends StopScreens to both possible screen hosts so the shared
                     // screen pipe is not left occupied after the technician has disconnected.
-                    UnregisterActiveScreenViewer(hardStopTechId, preserveReceiverCapabilities: true);
+                    UnregisterActiveScreenViewer(hardStopTechId, removeCachedReceiverCapabilities: false);
                     // Screen commands are fields joined by the U+001F unit separator: target
                     // "Screens", technician id, verb, and then optional arguments.
                     string stopCommand = "Screens\u001F" + hardStopTechId + "\u001FStopScreens";
@@ -463,7 +463,7 @@ namespace ClientService
         /// host. It never stops the existing capture processes, and it does nothing when no viewer
         /// is registered.
         /// </summary>
-        private async Task SwitchActiveScreenHostCoreAsync(bool useHelper, CancellationToken ct, bool forceStartRequestedHost = false)
+        private async Task SendScreenHostRecoveryStartAsync(bool useHelper, CancellationToken ct, bool forceStartRequestedHost = false)
         {
             // This is only the label used in traces; the host itself is chosen by the useHelper
             // flag.

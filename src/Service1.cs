@@ -25,7 +25,6 @@ using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using static ClientService.ClientData;
 
 namespace ClientService
 {
