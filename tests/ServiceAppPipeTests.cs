@@ -11,6 +11,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Pipes;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -244,6 +246,35 @@ namespace ClientService.Tests
             Assert.Equal(new List<string> { "100200300" }, _portal.WakeRequests);
         }
 
+        [Fact]
+        public async Task SupportCodeFromTheBrokerReachesTheAppUntilConsumed()
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            ClientSockets sockets = (ClientSockets)FormatterServices.GetUninitializedObject(typeof(ClientSockets));
+            typeof(ClientSockets).GetField("_service", Private).SetValue(sockets, _service);
+            typeof(Service).GetField("_clientSockets", Private).SetValue(_service, sockets);
+            sockets.ClientId = "100200300";
+            MethodInfo receive = typeof(ClientSockets).GetMethod("ReceiveMessagesAsync", Private);
+            Func<string, string, Task> brokerSends = (command, payload) =>
+            {
+                byte[] body = Encoding.UTF8.GetBytes(command + "|broker|" + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)));
+                MemoryStream frame = new MemoryStream();
+                frame.Write(BitConverter.GetBytes(body.Length), 0, 4);
+                frame.Write(body, 0, body.Length);
+                frame.Position = 0;
+                Task receiver = (Task)receive.Invoke(sockets, new object[] { frame, false, CancellationToken.None, null });
+                return Task.WhenAny(receiver, Task.Delay(5000));
+            };
+
+            await brokerSends("SupportCode", "482913" + Sep + DateTime.UtcNow.AddMinutes(10).ToString("O"));
+            Assert.StartsWith("Register" + Sep + "100200300" + Sep + "482913" + Sep, _app.WaitFor("Register"));
+            Assert.StartsWith("Register" + Sep + "100200300" + Sep + "482913" + Sep, await AskAsync("GetClientCredentials", "Register"));
+
+            await brokerSends("SupportCodeConsumed", string.Empty);
+            Assert.StartsWith("Register" + Sep + "100200300" + Sep + Sep, _app.WaitFor("Register"));
+            Assert.StartsWith("Register" + Sep + "100200300" + Sep + Sep, await AskAsync("GetClientCredentials", "Register"));
+        }
+
         /// <summary>
         /// Accepts the service's connections on one pipe name; each carries one UTF-16LE line.
         /// </summary>
@@ -285,17 +316,19 @@ namespace ClientService.Tests
                 {
                     try
                     {
-                        using (NamedPipeServerStream pipe = new NamedPipeServerStream(_pipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous))
+                        NamedPipeServerStream pipe = new NamedPipeServerStream(_pipeName, PipeDirection.In, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+                        _current = pipe;
+                        await pipe.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false);
+                        // Read beside the loop, so the next connection finds a listening instance.
+                        _ = Task.Run(async () =>
                         {
-                            _current = pipe;
-                            await pipe.WaitForConnectionAsync(_cts.Token).ConfigureAwait(false);
                             using (StreamReader reader = new StreamReader(pipe, Encoding.Unicode))
                             {
                                 string line = await reader.ReadLineAsync().ConfigureAwait(false);
                                 if (line != null)
                                     _lines.Add(line);
                             }
-                        }
+                        });
                     }
                     catch (Exception)
                     {
