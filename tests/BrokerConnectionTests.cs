@@ -100,7 +100,7 @@ namespace ClientService.Tests
         }
 
         [Fact]
-        public async Task DeviceListAndPresenceSwapTheCachedList()
+        public async Task DeviceListPresenceAndWakeStatusFillTheBrokerCaches()
         {
             DateTime cachedUtc;
             List<ClientSockets.BrokerDeviceRow> before = ClientSockets.GetCachedBrokerDeviceList(out cachedUtc);
@@ -119,6 +119,14 @@ namespace ClientService.Tests
             Assert.Equal("PC-A", listed[0].MachineName);
             Assert.Equal(2, listed.Count);
             Assert.Equal("a", Assert.Single(after).ClientId);
+
+            await Wait(Receive(NewSockets(), Frames(
+                "CompanyWakeOnLanStatus", "[{\"ClientId\":\"a\",\"Supported\":true,\"Status\":\"ready\"}]"), null));
+            ClientSockets.BrokerWakeOnLanRow wake;
+            Assert.True(ClientSockets.TryGetCachedBrokerWakeOnLanStatus("a", out wake));
+            Assert.True(wake.Supported);
+            Assert.Equal("ready", wake.Status);
+            Assert.True(DateTime.UtcNow - wake.UpdatedUtc < TimeSpan.FromSeconds(15));
         }
 
         [Fact]
