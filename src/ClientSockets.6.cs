@@ -239,7 +239,8 @@ namespace ClientService
             }
             else if (IsCommand(command, "WakeOnLanRelay"))
             {
-                _ = HandleWakeOnLanRelayAsync(payload, ct);
+                // On its own thread: the interface query behind the relay can take seconds.
+                _ = Task.Run(() => HandleWakeOnLanRelayAsync(payload, ct));
             }
             else
             {
@@ -398,7 +399,6 @@ namespace ClientService
             lock (_deviceIdentitySync)
             {
                 rotate = _deviceIdentity != null &&
-                         _pendingRotationIdentity == null &&
                          nowUtc - _deviceIdentity.CreatedUtc >= DeviceKeyRotationAge &&
                          nowUtc - _lastDeviceRotateBeginUtc >= DeviceKeyRotationRetryInterval;
                 if (rotate)
