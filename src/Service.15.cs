@@ -27,6 +27,9 @@ namespace ClientService
         /// </summary>
         private static void AppendServiceTrace(string fileName, string source, string message)
         {
+            if (!RemoteViewerLog.IsEnabled(RemoteViewerLogLevel.Verbose))
+                return;
+
             try
             {
                 AppendRemoteViewerDiagnosticLog(fileName,
@@ -355,7 +358,7 @@ namespace ClientService
         /// <summary>
         /// Proof of an unlocked, signed-in Default desktop: no explicit lock, a session recorded by
         /// a logon/unlock event, and either the post-unlock window still open or a shell without
-        /// lock UI in that session.
+        /// LogonUI in that session.
         /// </summary>
         private bool HasRecentLoggedInDefaultDesktopProof(DateTime nowUtc)
         {
@@ -373,7 +376,7 @@ namespace ClientService
 
             return sessionId != 0 &&
                    HasInteractiveShellInSession(unchecked((int)sessionId)) &&
-                   !HasConsoleLockUi(sessionId);
+                   !IsProcessRunningInSession("LogonUI", unchecked((int)sessionId));
         }
 
         // ---- Windows state and its broker publication ----
@@ -402,7 +405,6 @@ namespace ClientService
                 string sessionUser = validSession ? GetSessionUser(unchecked((int)sessionId)) : string.Empty;
                 string desktop = GetStableDesktopName() ?? string.Empty;
                 bool explicitLock = GetExplicitLockStateForSession(sessionId);
-                bool lockUi = validSession && HasConsoleLockUi(sessionId);
                 bool logonUi = validSession && IsProcessRunningInSession("LogonUI", unchecked((int)sessionId));
 
                 bool sessionEventsSeen;
@@ -411,14 +413,14 @@ namespace ClientService
                     sessionEventsSeen = _lastAuthenticatedDesktopSessionId == sessionId;
                 }
 
-                // Once lock/unlock events were seen for the session, the explicit flag decides,
-                // since LockApp may linger after an unlock; before that, lock UI is the evidence.
+                // Once lock/unlock events were seen for the session, the explicit flag decides;
+                // before that, LogonUI is the evidence (LockApp may linger after an unlock).
                 WindowsSessionState state;
                 if (!validSession)
                     state = WindowsSessionState.Unknown;
                 else if (string.IsNullOrWhiteSpace(sessionUser))
                     state = logonUi ? WindowsSessionState.LoginWindow : WindowsSessionState.Booting;
-                else if (explicitLock || IsSecureInteractiveDesktop(desktop) || (!sessionEventsSeen && lockUi))
+                else if (explicitLock || IsSecureInteractiveDesktop(desktop) || (!sessionEventsSeen && logonUi))
                     state = WindowsSessionState.Locked;
                 else
                     state = WindowsSessionState.LoggedIn;
@@ -433,13 +435,15 @@ namespace ClientService
                     _currentSessionUser = sessionUser;
                     _currentConsoleSessionId = sessionId;
 
-                    wantHelper = ShouldUseSessionHelperForScreensCore(state, desktop, DateTime.UtcNow) || !_appConnected;
+                    wantHelper = ShouldUseSessionHelperForScreensCore(state, desktop, DateTime.UtcNow);
                     wantHelperChanged = wantHelper != _lastRefreshWantedHelper;
                     _lastRefreshWantedHelper = wantHelper;
                     viewersOnOtherHost = _activeScreenViewers.Any(pair => pair.Value != null && pair.Value.UseHelper != wantHelper);
                 }
 
-                if (wantHelperChanged && viewersOnOtherHost)
+                // Only a move to the Helper is queued: a viewer pinned to the Helper stays there
+                // until the unlock path moves it.
+                if (wantHelper && wantHelperChanged && viewersOnOtherHost)
                 {
                     CancellationToken followUpToken = _cts != null ? _cts.Token : CancellationToken.None;
                     TraceScreenRoute("RefreshWindowsState", "wanted screen host changed; queueing host switch | reason=" + (reason ?? string.Empty) + " | targetHost=" + (wantHelper ? "Helper" : "App") + " | state=" + state + " | desktop=" + desktop + " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot());
@@ -564,7 +568,14 @@ namespace ClientService
                     _sessionHelperRealtimeInputWriter = new StreamWriter(pipe, Encoding.Unicode) { AutoFlush = true };
                 }
 
-                await _sessionHelperRealtimeInputWriter.WriteLineAsync(command ?? string.Empty).ConfigureAwait(false);
+                Task write = _sessionHelperRealtimeInputWriter.WriteLineAsync(command ?? string.Empty);
+                if (await Task.WhenAny(write, Task.Delay(DefaultNamedPipeWriteTimeoutMs, ct)).ConfigureAwait(false) != write)
+                {
+                    ct.ThrowIfCancellationRequested();
+                    throw new System.TimeoutException("realtime input write timed out | writeTimeoutMs=" + DefaultNamedPipeWriteTimeoutMs.ToString(CultureInfo.InvariantCulture));
+                }
+
+                await write.ConfigureAwait(false);
                 return true;
             }
             catch (Exception ex)
