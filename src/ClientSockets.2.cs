@@ -225,7 +225,7 @@ namespace ClientService {
             }
         }
         
-        private static string GetAgentVersion() {
+        internal static string GetAgentVersion() {
             try {
                 System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
                 System.Reflection.AssemblyMetadataAttribute versionCodeAttribute = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<System.Reflection.AssemblyMetadataAttribute>(assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)),

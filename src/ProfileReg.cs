@@ -2,7 +2,7 @@
  * The service's saved settings in the registry key HKLM\SOFTWARE\RemoteViewer: the signed-in
  * portal user (UserProfile), the device's legacy client credentials (ClientCredentials), the log
  * level and an optional portal address (PortalUrl). Passwords, the session token and the log
- * level are stored protected with DPAPI (LocalMachine scope) as Base64 text.
+ * level are stored protected with DPAPI for the service account (CurrentUser scope) as Base64 text.
  */
 using System;
 using System.Globalization;
@@ -179,12 +179,12 @@ namespace ClientService
         private static string Protect(string value)
         {
             byte[] data = Encoding.UTF8.GetBytes(value ?? string.Empty);
-            return Convert.ToBase64String(ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine));
+            return Convert.ToBase64String(ProtectedData.Protect(data, null, DataProtectionScope.CurrentUser));
         }
 
         private static string Unprotect(string stored)
         {
-            byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.LocalMachine);
+            byte[] data = ProtectedData.Unprotect(Convert.FromBase64String(stored), null, DataProtectionScope.CurrentUser);
             return Encoding.UTF8.GetString(data);
         }
     }

@@ -57,11 +57,6 @@ namespace ClientService
             _http = new HttpClient();
         }
 
-        internal string BaseUrl
-        {
-            get { return _baseUrl; }
-        }
-
         public class LoginResultDto
         {
             public bool Success { get; set; }
@@ -262,7 +257,7 @@ namespace ClientService
             {
                 response.EnsureSuccessStatusCode();
                 using (Stream source = await response.Content.ReadAsStreamAsync().ConfigureAwait(false))
-                using (FileStream target = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None))
+                using (FileStream target = new FileStream(filePath, FileMode.CreateNew, FileAccess.Write, FileShare.None))
                 {
                     await source.CopyToAsync(target, 81920, ct).ConfigureAwait(false);
                 }
@@ -330,7 +325,12 @@ namespace ClientService
                     status = response.StatusCode;
                     try
                     {
-                        text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
+                        // Past the headers the client's timeout no longer applies, so the body read
+                        // gets the same limit here.
+                        Task<string> read = response.Content.ReadAsStringAsync();
+                        if (await Task.WhenAny(read, Task.Delay(_http.Timeout, ct)).ConfigureAwait(false) != read)
+                            throw new TimeoutException("The portal's answer did not arrive in time.");
+                        text = await read.ConfigureAwait(false);
                     }
                     catch (Exception ex) when (!ct.IsCancellationRequested)
                     {

@@ -23,6 +23,7 @@ namespace ClientService
         private readonly Action _suspendRemoteAccess;
         private readonly Action _resumeRemoteAccessAfterFailure;
         private readonly CancellationTokenSource _disposeCts = new CancellationTokenSource();
+        private readonly WebAPI _portal = new WebAPI(PortalBaseUrl, "");
 
         public WindowsAutomaticUpdateManager(Func<bool> hasLiveRemoteAccessSession, Action suspendRemoteAccess, Action resumeRemoteAccessAfterFailure)
         {
@@ -77,19 +78,20 @@ namespace ClientService
         /// </summary>
         internal async Task<bool> CheckAndInstallAsync(CancellationToken ct)
         {
-            WebAPI portal = new WebAPI(PortalBaseUrl, "");
-            WebAPI.AgentReleaseDto latest = await portal.GetLatestAgentAsync(ct).ConfigureAwait(false);
-            Version running = typeof(WindowsAutomaticUpdateManager).Assembly.GetName().Version;
+            WebAPI.AgentReleaseDto latest = await _portal.GetLatestAgentAsync(ct).ConfigureAwait(false);
+            Version running;
             Version offered;
-            if (!Version.TryParse((latest.Version ?? string.Empty).Trim(), out offered) || offered <= running || string.IsNullOrWhiteSpace(latest.InstallerUrl))
+            if (!Version.TryParse(ClientSockets.GetAgentVersion(), out running) ||
+                !Version.TryParse((latest.Version ?? string.Empty).Trim(), out offered) || offered <= running || string.IsNullOrWhiteSpace(latest.InstallerUrl))
             {
                 RemoteViewerLog.Verbose("WindowsAutomaticUpdateManager.CheckAndInstallAsync", "no newer agent offered | running=" + running + " | offered=" + latest.Version);
                 return false;
             }
 
-            string installerPath = Path.Combine(Path.GetTempPath(), "RemoteViewerSetup-" + offered + ".exe");
+            // A fresh random name, created new, so no file placed there beforehand is run.
+            string installerPath = Path.Combine(Path.GetTempPath(), "RemoteViewerSetup-" + Guid.NewGuid().ToString("N") + ".exe");
             RemoteViewerLog.Info("WindowsAutomaticUpdateManager.CheckAndInstallAsync", "newer agent found, downloading installer | running=" + running + " | offered=" + offered);
-            await portal.DownloadFileAsync(latest.InstallerUrl.Trim(), installerPath, ct).ConfigureAwait(false);
+            await _portal.DownloadFileAsync(latest.InstallerUrl.Trim(), installerPath, ct).ConfigureAwait(false);
 
             if (_hasLiveRemoteAccessSession())
             {
@@ -101,9 +103,9 @@ namespace ClientService
                 while (_hasLiveRemoteAccessSession());
             }
 
-            _suspendRemoteAccess();
             try
             {
+                _suspendRemoteAccess();
                 using (Process.Start(new ProcessStartInfo(installerPath) { UseShellExecute = false }))
                 {
                 }

@@ -61,7 +61,7 @@ namespace ClientService.Tests
         [Fact]
         public async Task SameVersionOfferedChangesNothing()
         {
-            _portal.LatestAgentVersion = typeof(WebAPI).Assembly.GetName().Version.ToString();
+            _portal.LatestAgentVersion = ClientSockets.GetAgentVersion();
             int calls = 0;
             WindowsAutomaticUpdateManager manager = new WindowsAutomaticUpdateManager(
                 () => { Interlocked.Increment(ref calls); return false; },
