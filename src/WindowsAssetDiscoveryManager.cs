@@ -5,6 +5,7 @@
  */
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Net;
@@ -22,8 +23,7 @@ namespace ClientService
     ///                          "Processors":[{row}],"Disks":[{row}],"Software":[{"DisplayName":..,"DisplayVersion":..,"Publisher":..,"InstallDate":..}],
     ///                          "Errors":["Disks: message"]}; a {row} holds the WMI properties named in GatherInventory,
     ///                          and a part that fails is left empty with its error in Errors
-    /// AssetDiscoveryJob       {"JobId":"j1","Addresses":["10.0.0.5"],"Cidr":"10.0.0.0/24","Ports":[22,445],"TimeoutMs":1000};
-    ///                          Addresses and/or Cidr (IPv4; a prefix up to /30 skips the network and broadcast addresses)
+    /// AssetDiscoveryJob       {"JobId":"j1","Addresses":["10.0.0.5"],"Ports":[22,445],"TimeoutMs":1000}
     /// AssetDiscoveryResult    {"JobId":"j1","Address":"10.0.0.5","Reachable":true,"HostName":"pc5","OpenPorts":[445]}, one per address;
     ///                          Reachable when the ping or any port answers, HostName looked up only then ("" when none)
     /// AssetDiscoveryJobStatus {"JobId":"j1","Status":"Completed","Error":null}; Status "Failed" with the reason in Error
@@ -61,7 +61,7 @@ namespace ClientService
             List<string> errors = new List<string>();
             return new Dictionary<string, object>
             {
-                ["CollectedUtc"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                ["CollectedUtc"] = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                 ["OperatingSystem"] = GatherPart("OperatingSystem", errors, () => QueryWmi("Win32_OperatingSystem", "Caption", "Version", "BuildNumber", "OSArchitecture", "CSName", "InstallDate", "LastBootUpTime")),
                 ["ComputerSystem"] = GatherPart("ComputerSystem", errors, () => QueryWmi("Win32_ComputerSystem", "Manufacturer", "Model", "Domain", "SystemType", "TotalPhysicalMemory")),
                 ["Processors"] = GatherPart("Processors", errors, () => QueryWmi("Win32_Processor", "Name", "Manufacturer", "NumberOfCores", "NumberOfLogicalProcessors", "MaxClockSpeed")),
@@ -156,7 +156,7 @@ namespace ClientService
                 AssetDiscoveryJob job = new JavaScriptSerializer().Deserialize<AssetDiscoveryJob>(payload ?? string.Empty);
                 if (job == null) throw new ArgumentException("empty job payload");
                 jobId = job.JobId ?? string.Empty;
-                List<IPAddress> addresses = ExpandAddresses(job);
+                List<IPAddress> addresses = ParseAddresses(job);
                 if (addresses.Count == 0) throw new ArgumentException("job names no addresses");
                 List<int> ports = job.Ports ?? new List<int>();
                 int timeoutMs = job.TimeoutMs > 0 ? job.TimeoutMs : WindowsNetworkMonitoringManager.DefaultTimeoutMs;
@@ -227,10 +227,10 @@ namespace ClientService
         }
 
         /// <summary>
-        /// The listed addresses first, then the CIDR range, without repeats. An address or range
-        /// that does not parse throws ArgumentException.
+        /// The listed addresses without repeats. An address that does not parse throws
+        /// ArgumentException.
         /// </summary>
-        private static List<IPAddress> ExpandAddresses(AssetDiscoveryJob job)
+        private static List<IPAddress> ParseAddresses(AssetDiscoveryJob job)
         {
             List<IPAddress> addresses = new List<IPAddress>();
             foreach (string text in job.Addresses ?? new List<string>())
@@ -239,32 +239,6 @@ namespace ClientService
                 addresses.Add(address);
             }
 
-            if (!string.IsNullOrWhiteSpace(job.Cidr))
-            {
-                string[] parts = job.Cidr.Trim().Split('/');
-                if (parts.Length != 2 ||
-                    !IPAddress.TryParse(parts[0], out IPAddress network) ||
-                    network.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork ||
-                    !int.TryParse(parts[1], out int prefix) ||
-                    prefix < 0 || prefix > 32)
-                {
-                    throw new ArgumentException("invalid CIDR: " + job.Cidr);
-                }
-
-                byte[] bytes = network.GetAddressBytes();
-                uint mask = prefix == 0 ? 0u : uint.MaxValue << (32 - prefix);
-                uint first = ((uint)bytes[0] << 24 | (uint)bytes[1] << 16 | (uint)bytes[2] << 8 | bytes[3]) & mask;
-                uint last = first | ~mask;
-                if (prefix <= 30)
-                {
-                    first++;
-                    last--;
-                }
-                for (ulong value = first; value <= last; value++)
-                {
-                    addresses.Add(new IPAddress(new[] { (byte)(value >> 24), (byte)(value >> 16), (byte)(value >> 8), (byte)value }));
-                }
-            }
             return addresses.Distinct().ToList();
         }
 
@@ -272,7 +246,6 @@ namespace ClientService
         {
             public string JobId { get; set; }
             public List<string> Addresses { get; set; }
-            public string Cidr { get; set; }
             public List<int> Ports { get; set; }
             public int TimeoutMs { get; set; }
         }

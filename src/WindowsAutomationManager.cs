@@ -166,12 +166,15 @@ namespace ClientService
                 }
 
                 process.WaitForExit();
+                // A program the script started can keep the output pipes open after the shell
+                // ends, so the reads get a bounded wait and keep what they have by then.
+                await Task.WhenAny(Task.WhenAll(stdout, stderr), Task.Delay(5000)).ConfigureAwait(false);
                 WindowsRmmExecutionResult result = new WindowsRmmExecutionResult
                 {
                     ExitCode = process.ExitCode,
                     Success = process.ExitCode == 0,
-                    Stdout = await stdout.ConfigureAwait(false),
-                    Stderr = await stderr.ConfigureAwait(false)
+                    Stdout = stdout.Status == TaskStatus.RanToCompletion ? stdout.Result : string.Empty,
+                    Stderr = stderr.Status == TaskStatus.RanToCompletion ? stderr.Result : string.Empty
                 };
                 result.Message = result.Success ? string.Empty : "Exit code " + process.ExitCode.ToString() + ".";
                 return result;
@@ -185,7 +188,7 @@ namespace ClientService
         {
             try
             {
-                string json = new JavaScriptSerializer().Serialize(new { jobId = jobId, status = status, message = message ?? string.Empty, steps = steps });
+                string json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Serialize(new { jobId = jobId, status = status, message = message ?? string.Empty, steps = steps });
                 await _send("AutomationJobStatus", json, ct).ConfigureAwait(false);
             }
             catch (Exception ex)

@@ -7,6 +7,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Threading;
@@ -131,7 +132,7 @@ namespace ClientService
 
                     string report = new JavaScriptSerializer().Serialize(new
                     {
-                        CollectedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                        CollectedUtc = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", CultureInfo.InvariantCulture),
                         Metrics = rows
                     });
                     try

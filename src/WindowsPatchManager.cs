@@ -30,6 +30,7 @@ namespace ClientService
     {
         private const string ScanCriteria = "IsInstalled=0 and IsHidden=0";
         private const int OperationResultSucceeded = 2;
+        private const int OperationResultSucceededWithErrors = 3;
         private static readonly TimeSpan RebootDeferralPoll = TimeSpan.FromMinutes(1);
 
         private readonly Func<string, string, CancellationToken, Task> _send;
@@ -234,7 +235,8 @@ namespace ClientService
                 bool rebootRequired = (bool)installResult.RebootRequired;
                 bool success = resultCode == OperationResultSucceeded;
                 string message = "Installed " + selected.Count.ToString() + " update(s) | resultCode=" + resultCode.ToString();
-                if (success && rebootRequired)
+                // Succeeded with errors (3) still installed some updates, which then need the reboot.
+                if (rebootRequired && (success || resultCode == OperationResultSucceededWithErrors))
                 {
                     if (_policy.rebootAllowed)
                     {
@@ -291,7 +293,10 @@ namespace ClientService
 
             dynamic downloader = ((dynamic)session).CreateUpdateDownloader();
             downloader.Updates = collection;
-            downloader.Download();
+            dynamic download = downloader.Download();
+            int downloadCode = (int)download.ResultCode;
+            if (downloadCode != OperationResultSucceeded && downloadCode != OperationResultSucceededWithErrors)
+                throw new InvalidOperationException("Update download failed | resultCode=" + downloadCode.ToString());
 
             dynamic installer = ((dynamic)session).CreateUpdateInstaller();
             installer.Updates = collection;
