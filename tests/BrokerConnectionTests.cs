@@ -17,6 +17,8 @@ using Xunit;
 
 namespace ClientService.Tests
 {
+    // The broker device cache is process-wide; the App device-list test reads it too.
+    [Collection("PortalUrl")]
     public class BrokerConnectionTests
     {
         private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
@@ -67,7 +69,7 @@ namespace ClientService.Tests
 
             Assert.True(receiver.IsFaulted);
             Assert.IsType<IOException>(receiver.Exception.GetBaseException());
-            Assert.True(registration.Task.Result);
+            Assert.True(await registration.Task);
             Assert.Equal("client-7", sockets.ClientId);
             Assert.True((long)typeof(ClientSockets).GetField("_lastControlReceiveTimestamp", Private).GetValue(sockets) > 0);
         }
@@ -117,7 +119,6 @@ namespace ClientService.Tests
             Assert.Equal(beforeCount, before.Count);
             Assert.Equal(new[] { "a", "b" }, listed.ConvertAll(r => r.ClientId));
             Assert.Equal("PC-A", listed[0].MachineName);
-            Assert.Equal(2, listed.Count);
             Assert.Equal("a", Assert.Single(after).ClientId);
 
             await Wait(Receive(NewSockets(), Frames(

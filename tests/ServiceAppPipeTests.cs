@@ -82,6 +82,32 @@ namespace ClientService.Tests
             return _app.WaitFor(replyPrefix);
         }
 
+        /// <summary>
+        /// Hands one broker packet to the receive loop of a ClientSockets (made without its
+        /// constructor, which needs the CNG device key) that belongs to the test's service.
+        /// </summary>
+        private Task BrokerSendsAsync(string command, string payload)
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            ClientSockets sockets = (ClientSockets)typeof(Service).GetField("_clientSockets", Private).GetValue(_service);
+            if (sockets == null)
+            {
+                sockets = (ClientSockets)FormatterServices.GetUninitializedObject(typeof(ClientSockets));
+                typeof(ClientSockets).GetField("_service", Private).SetValue(sockets, _service);
+                typeof(Service).GetField("_clientSockets", Private).SetValue(_service, sockets);
+                sockets.ClientId = "100200300";
+            }
+
+            byte[] body = Encoding.UTF8.GetBytes(command + "|broker|" + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)));
+            MemoryStream frame = new MemoryStream();
+            frame.Write(BitConverter.GetBytes(body.Length), 0, 4);
+            frame.Write(body, 0, body.Length);
+            frame.Position = 0;
+            Task receiver = (Task)typeof(ClientSockets).GetMethod("ReceiveMessagesAsync", Private)
+                .Invoke(sockets, new object[] { frame, false, CancellationToken.None, null });
+            return Task.WhenAny(receiver, Task.Delay(5000));
+        }
+
         private void SignIn()
         {
             ProfileReg.SaveUserProfile(new ProfileReg.UserProfile
@@ -200,9 +226,10 @@ namespace ClientService.Tests
         }
 
         [Fact]
-        public async Task DeviceListCarriesThePortalRows()
+        public async Task DeviceListMergesBrokerAndPortalRows()
         {
             SignIn();
+            await BrokerSendsAsync("CompanyDeviceList", "[{\"ClientId\":\"100200302\",\"MachineName\":\"FRONT-DESK\"}]");
 
             // The first request starts the portal fetch in the background; the rows reach a
             // later request.
@@ -213,12 +240,16 @@ namespace ClientService.Tests
                 reply = await AskAsync("GetDeviceList", "ShowDevices");
             }
 
-            // This machine (100200300) is left out; the portal row LAB-07 is listed offline.
+            // This machine (100200300) is left out; the portal row LAB-07 is listed offline and
+            // the broker's live row FRONT-DESK online.
             string[][] rows = reply.Substring(("ShowDevices" + Sep).Length).Split('\u001E').Select(row => row.Split('\u001D')).ToArray();
             Assert.DoesNotContain(rows, fields => fields[1] == "100200300");
             string[] lab = Assert.Single(rows, fields => fields[1] == "100200301");
             Assert.Equal("LAB-07", lab[2]);
             Assert.Equal("0", lab[3]);
+            string[] live = Assert.Single(rows, fields => fields[1] == "100200302");
+            Assert.Equal("FRONT-DESK", live[2]);
+            Assert.Equal("1", live[3]);
         }
 
         [Fact]
@@ -249,28 +280,11 @@ namespace ClientService.Tests
         [Fact]
         public async Task SupportCodeFromTheBrokerReachesTheAppUntilConsumed()
         {
-            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-            ClientSockets sockets = (ClientSockets)FormatterServices.GetUninitializedObject(typeof(ClientSockets));
-            typeof(ClientSockets).GetField("_service", Private).SetValue(sockets, _service);
-            typeof(Service).GetField("_clientSockets", Private).SetValue(_service, sockets);
-            sockets.ClientId = "100200300";
-            MethodInfo receive = typeof(ClientSockets).GetMethod("ReceiveMessagesAsync", Private);
-            Func<string, string, Task> brokerSends = (command, payload) =>
-            {
-                byte[] body = Encoding.UTF8.GetBytes(command + "|broker|" + Convert.ToBase64String(Encoding.UTF8.GetBytes(payload)));
-                MemoryStream frame = new MemoryStream();
-                frame.Write(BitConverter.GetBytes(body.Length), 0, 4);
-                frame.Write(body, 0, body.Length);
-                frame.Position = 0;
-                Task receiver = (Task)receive.Invoke(sockets, new object[] { frame, false, CancellationToken.None, null });
-                return Task.WhenAny(receiver, Task.Delay(5000));
-            };
-
-            await brokerSends("SupportCode", "482913" + Sep + DateTime.UtcNow.AddMinutes(10).ToString("O"));
+            await BrokerSendsAsync("SupportCode", "482913" + Sep + DateTime.UtcNow.AddMinutes(10).ToString("O"));
             Assert.StartsWith("Register" + Sep + "100200300" + Sep + "482913" + Sep, _app.WaitFor("Register"));
             Assert.StartsWith("Register" + Sep + "100200300" + Sep + "482913" + Sep, await AskAsync("GetClientCredentials", "Register"));
 
-            await brokerSends("SupportCodeConsumed", string.Empty);
+            await BrokerSendsAsync("SupportCodeConsumed", string.Empty);
             Assert.StartsWith("Register" + Sep + "100200300" + Sep + Sep, _app.WaitFor("Register"));
             Assert.StartsWith("Register" + Sep + "100200300" + Sep + Sep, await AskAsync("GetClientCredentials", "Register"));
         }

@@ -15,7 +15,7 @@ namespace ClientService.Tests
         [Fact]
         public void EnsureConfiguredAndRefreshWithoutPowercfgLogsFailuresAndArmsNothing()
         {
-            RemoteViewerLog.SetLevel(RemoteViewerLogLevel.Info);
+            long logLength = File.Exists(RemoteViewerLog.LogFilePath) ? new FileInfo(RemoteViewerLog.LogFilePath).Length : 0;
 
             WindowsWakeCapabilitySnapshot snapshot = WindowsWakeCapabilityManager.EnsureConfiguredAndRefresh(true, true);
 
@@ -27,7 +27,13 @@ namespace ClientService.Tests
                 Assert.True(capability == null || !capability.WakeCapable);
             }
 
-            string log = File.ReadAllText(RemoteViewerLog.LogFilePath);
+            string log;
+            using (FileStream file = new FileStream(RemoteViewerLog.LogFilePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                file.Seek(logLength, SeekOrigin.Begin);
+                log = new StreamReader(file).ReadToEnd();
+            }
+
             Assert.Contains("| ERROR | WindowsWakeCapabilityManager | powercfg device query failed | query=wake_programmable", log);
         }
     }
