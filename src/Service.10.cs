@@ -59,7 +59,7 @@ namespace ClientService
                 }
             }
 
-            private static bool IsScreenMouseMoveCommand(string command)
+            internal static bool IsScreenMouseMoveCommand(string command)
             {
                 if (string.IsNullOrWhiteSpace(command)) return false;
                 return command.StartsWith("Screens\u001F", StringComparison.Ordinal) &&

@@ -484,9 +484,7 @@ namespace ClientService
 
         private static bool IsSessionHelperMouseMoveCommand(string command)
         {
-            if (string.IsNullOrWhiteSpace(command)) return false;
-            return command.StartsWith("Screens\u001F", StringComparison.Ordinal) &&
-                   command.IndexOf("\u001FMouseMove\u001F", StringComparison.Ordinal) >= 0;
+            return OrderedPipeCommandSender.IsScreenMouseMoveCommand(command);
         }
 
         /// <summary>
