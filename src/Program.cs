@@ -19,6 +19,7 @@ using System.Management;
 using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Text;
+using System.Threading.Tasks;
 
 namespace ClientService
 {
@@ -594,6 +595,11 @@ namespace ClientService
                         return result;
                     }
 
+                    // Both streams are read while the process runs, so output larger than the
+                    // pipe buffer cannot block it before it exits.
+                    Task<string> stdoutRead = process.StandardOutput.ReadToEndAsync();
+                    Task<string> stderrRead = process.StandardError.ReadToEndAsync();
+
                     // On timeout the process is killed and given two seconds to exit, and any
                     // buffered output is read on a best-effort basis. Success stays false.
                     if (!process.WaitForExit(timeoutMilliseconds))
@@ -601,13 +607,13 @@ namespace ClientService
                         try { process.Kill(); } catch { }
                         try { process.WaitForExit(2000); } catch { }
                         result.ErrorText = "Timed out after " + timeoutMilliseconds.ToString(CultureInfo.InvariantCulture) + "ms.";
-                        try { result.StandardOutput = process.StandardOutput.ReadToEnd(); } catch { }
-                        try { result.StandardError = process.StandardError.ReadToEnd(); } catch { }
+                        try { result.StandardOutput = stdoutRead.Result; } catch { }
+                        try { result.StandardError = stderrRead.Result; } catch { }
                         return result;
                     }
 
-                    string stdout = process.StandardOutput.ReadToEnd();
-                    string stderr = process.StandardError.ReadToEnd();
+                    string stdout = stdoutRead.Result;
+                    string stderr = stderrRead.Result;
                     result.ExitCode = process.ExitCode;
                     result.StandardOutput = stdout;
                     result.StandardError = stderr;

@@ -314,10 +314,10 @@ namespace ClientService
                     continue;
                 }
 
-                // The old host comes from the UseHelper field, while the selection above used
-                // LastStartedUseHelper. The fast-path test and the old-host stop below go by this
+                // The old host is the one the viewer was last started on, the same field the
+                // selection above used. The fast-path test and the old-host stop below go by this
                 // value.
-                var oldUseHelper = viewer.UseHelper;
+                var oldUseHelper = viewer.LastStartedUseHelper;
                 var oldScreenHostForThisViewer = oldUseHelper ? "Helper" : "App";
                 var newScreenHostForThisViewer = useHelper ? "Helper" : "App";
                 string currentDesktopForLog;
@@ -418,9 +418,9 @@ namespace ClientService
                 // ReceiverCapabilities were replayed; the stop is best effort and does not block the route queue.
                 var stopOldHostCommand = "Screens\u001F" + techId + "\u001FStopScreensForHostSwitch";
                 // Unlike the fast path, this 350 ms wait is awaited with the token. It delays the
-                // next viewer, and a cancellation here ends the method before the old host is
-                // stopped.
-                try { await Task.Delay(350, ct).ConfigureAwait(false); } catch (OperationCanceledException) { throw; }
+                // next viewer, and a cancellation here still queues the old-host stop before the
+                // method ends.
+                try { await Task.Delay(350, ct).ConfigureAwait(false); } catch (OperationCanceledException) { StopOldScreenHostAfterSwitchBestEffort(techId, oldUseHelper, stopOldHostCommand, "SwitchActiveScreenHostCoreAsync.RealChange"); throw; }
                 TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "queueing-old-host-stop-after-requested-host-start-without-blocking-route-queue | techId=" + techId + " | oldScreenHost=" + oldScreenHostForThisViewer + " | newScreenHost=" + newScreenHostForThisViewer + " | oldAppStopWillNotBlockRouteQueue=" + (!oldUseHelper).ToString() + " | proofBoundary=service-switch-host-old-host-stop-queued-best-effort");
                 // Receives the old host flag and the stop command; the call is not awaited, so the
                 // code below runs while the stop may still be in progress.

@@ -2,10 +2,11 @@
  * Routes screen-sharing traffic from technicians to one of two local screen hosts, the App
  * (useHelper false) or the Helper (useHelper true), by sending pipe commands whose fields are
  * joined with U+001F. WebRTC signals take one of three lanes. Time-critical signals go straight
- * out. ReceiverCapabilities for an already pinned viewer are fast-pathed. Everything else runs
- * through EnqueueOrderedScreenRouteAsync, which RouteStartScreensAsync also uses, so signals and
- * starts are handled in arrival order. StartScreens registers the viewer, sends the start, marks
- * it started and then replays any cached capabilities, and later signals find that pinned host.
+ * out. ReceiverCapabilities for a viewer already started on its pinned host are fast-pathed.
+ * Everything else runs through EnqueueOrderedScreenRouteAsync, which RouteStartScreensAsync also
+ * uses, so signals and starts are handled in arrival order. StartScreens registers the viewer,
+ * sends the start, marks it started and then replays any cached capabilities, and later signals
+ * find that pinned host.
  * Session and desktop state is shared with other code and read under _stateSync.
  */
 using System;
@@ -39,12 +40,14 @@ namespace ClientService
             // an active screen host. Otherwise they go through the ordered queue so they
             // cannot race with or duplicate StartScreens.
             bool fastPathHostUsesHelper;
-            // All three conditions must hold. When TryGetActiveScreenViewerHost reports no pinned
-            // host, a ReceiverCapabilities signal falls through to the cache-on-arrival block and
-            // then to the ordered queue.
+            // All four conditions must hold. When TryGetActiveScreenViewerHost reports no pinned
+            // host, or no start has been recorded yet on the pinned host (a queued start is still
+            // sending it), a ReceiverCapabilities signal falls through to the cache-on-arrival
+            // block and then to the ordered queue.
             if (!string.IsNullOrWhiteSpace(techId) &&
                 subCommandForFastRoute.Equals("ReceiverCapabilities", StringComparison.OrdinalIgnoreCase) &&
-                TryGetActiveScreenViewerHost(techId, out fastPathHostUsesHelper))
+                TryGetActiveScreenViewerHost(techId, out fastPathHostUsesHelper) &&
+                GetActiveScreenViewerSnapshot().Any(viewer => viewer.TechId == techId && viewer.LastStartedUtc != DateTime.MinValue && viewer.LastStartedUseHelper == fastPathHostUsesHelper))
             {
                 TraceScreenRoute("RouteWebRtcSignalAsync", "FAST ROUTE ReceiverCapabilities to pinned screen host | techId=" + techId + " | useHelper=" + fastPathHostUsesHelper + " | proofBoundary=service-capabilities-fast-route-when-pinned-v1");
 

@@ -1227,10 +1227,12 @@ namespace ClientService
                             _pendingMouseMoveCommand = null;
 
                             // The pump stops when nothing is pending. It clears the flag inside
-                            // the same lock that checked it, so the next move starts a new pump.
+                            // the same lock that checked it, so the next move starts a new pump,
+                            // whose flag the finally below then leaves alone.
                             if (string.IsNullOrWhiteSpace(nextCommand))
                             {
                                 _mouseMovePumpRunning = false;
+                                startPump = false;
                                 return;
                             }
                         }
@@ -1242,9 +1244,12 @@ namespace ClientService
                 {
                     // Also clears the flag when the pump leaves through cancellation or an
                     // exception, so later moves can start a new pump.
-                    lock (_mouseMoveSync)
+                    if (startPump)
                     {
-                        _mouseMovePumpRunning = false;
+                        lock (_mouseMoveSync)
+                        {
+                            _mouseMovePumpRunning = false;
+                        }
                     }
                 }
             }

@@ -802,8 +802,9 @@ namespace ClientService
         }
 
         /// <summary>
-        /// Accepts a path only when its normalised full path lies under the fixed install folder
-        /// and its file name is in the allowed list, compared case-insensitively.
+        /// Accepts a path only when its normalised full path lies under the fixed install folder,
+        /// its file name is in the allowed list, compared case-insensitively, and its Authenticode
+        /// signature is trusted.
         /// </summary>
         private static bool IsTrustedRemoteViewerBinaryPathUncached(string filePath, string[] allowedExecutableNames)
         {
@@ -833,7 +834,8 @@ namespace ClientService
 
                 if (!IsAuthenticodeSignedAndTrusted(fullPath))
                 {
-                    TraceScreenRoute(nameof(IsTrustedRemoteViewerBinaryPath), "trusted by install path/name only; Authenticode signature missing or not trusted | path=" + fullPath);
+                    TraceScreenRoute(nameof(IsTrustedRemoteViewerBinaryPath), "rejected: Authenticode signature missing or not trusted | path=" + fullPath);
+                    return false;
                 }
 
                 return true;

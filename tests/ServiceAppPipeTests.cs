@@ -1,9 +1,9 @@
 /*
  * Tests of the App pipe jobs as the service runs them: a Service made by its constructor,
- * ProcessAppPipeCommandAsync called as the pipe handler calls it, replies read by a listener on
- * the App's pipe, and the portal client pointed at the in-process portal stand-in through the
- * PortalUrl setting, built the way OnStart builds it. The RemoteViewer registry key is saved
- * before each test and put back after it.
+ * ProcessAppPipeCommandAsync called as the pipe handler calls it (and screen signals routed to the
+ * App as the screen host), replies read by a listener on the App's pipe, and the portal client
+ * pointed at the in-process portal stand-in through the PortalUrl setting, built the way OnStart
+ * builds it. The RemoteViewer registry key is saved before each test and put back after it.
  */
 using System;
 using System.Collections.Concurrent;
@@ -287,6 +287,31 @@ namespace ClientService.Tests
             await BrokerSendsAsync("SupportCodeConsumed", string.Empty);
             Assert.StartsWith("Register" + Sep + "100200300" + Sep + Sep, _app.WaitFor("Register"));
             Assert.StartsWith("Register" + Sep + "100200300" + Sep + Sep, await AskAsync("GetClientCredentials", "Register"));
+        }
+
+        [Fact]
+        public async Task ReceiverCapabilitiesWaitForTheStartStillBeingSentToTheirViewer()
+        {
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            string payload = "{\"video\":[\"H264\"]}";
+            // A queued StartScreens has pinned viewer T1 to the App and is still sending its start.
+            typeof(Service).GetMethod("RegisterActiveScreenViewer", Private).Invoke(_service, new object[] { "T1", false });
+            TaskCompletionSource<bool> sendStart = new TaskCompletionSource<bool>();
+            Func<Task> start = async () =>
+            {
+                await sendStart.Task;
+                await _service.SendPipeCommandToAppAsync("Screens" + Sep + "T1" + Sep + "StartScreens", CancellationToken.None);
+                typeof(Service).GetMethod("MarkActiveScreenViewerStarted", Private).Invoke(_service, new object[] { "T1", false, string.Empty, DateTime.UtcNow });
+            };
+            typeof(Service).GetMethod("EnqueueOrderedScreenRouteAsync", Private).Invoke(_service, new object[] { start });
+
+            Task route = _service.RouteWebRtcSignalAsync("T1", new[] { "T1", "ReceiverCapabilities", payload }, CancellationToken.None);
+
+            Assert.NotSame(route, await Task.WhenAny(route, Task.Delay(1000)));
+            sendStart.SetResult(true);
+            await route;
+            Assert.Equal("Screens" + Sep + "T1" + Sep + "StartScreens", _app.WaitFor("Screens"));
+            Assert.Equal("WebRTC" + Sep + "T1" + Sep + "ReceiverCapabilities" + Sep + payload, _app.WaitFor("WebRTC"));
         }
 
         /// <summary>
