@@ -72,12 +72,12 @@ namespace ClientService
                 int coordinateLength = BitConverter.ToInt32(blob, 4);
                 if (coordinateLength != 32 || blob.Length < 8 + coordinateLength * 2)
                     throw new CryptographicException("The device identity must use P-256.");
-                byte[] raw65 = new byte[65];
-                raw65[0] = 0x04;
-                Buffer.BlockCopy(blob, 8, raw65, 1, 32);
-                Buffer.BlockCopy(blob, 40, raw65, 33, 32);
-                try { return Convert.ToBase64String(raw65); }
-                finally { Array.Clear(raw65, 0, raw65.Length); }
+                byte[] uncompressedPoint = new byte[65];
+                uncompressedPoint[0] = 0x04;
+                Buffer.BlockCopy(blob, 8, uncompressedPoint, 1, 32);
+                Buffer.BlockCopy(blob, 40, uncompressedPoint, 33, 32);
+                try { return Convert.ToBase64String(uncompressedPoint); }
+                finally { Array.Clear(uncompressedPoint, 0, uncompressedPoint.Length); }
             }
             finally { Array.Clear(blob, 0, blob.Length); }
         }

@@ -90,8 +90,7 @@ namespace ClientService
         /// </summary>
         private static WindowsWakeCapabilitySnapshot BuildSnapshotAndConfigure(bool allowAdapterRestart)
         {
-            var now = DateTime.UtcNow;
-            var snapshot = new WindowsWakeCapabilitySnapshot { CollectedUtc = now };
+            var snapshot = new WindowsWakeCapabilitySnapshot { CollectedUtc = DateTime.UtcNow };
 
             // An exception stops the remaining adapters, but the partly filled snapshot is still
             // returned, with the exception text in Errors.
@@ -387,19 +386,19 @@ namespace ClientService
             HashSet<string> result = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             // On failure, the empty set is returned after logging, so callers cannot tell "no
             // devices" apart from "query failed" except through the log.
-            ProcessResult process = RunPowerCfg("/devicequery " + queryFlag, 15000);
-            if (!process.Success)
+            ProcessResult queryResult = RunPowerCfg("/devicequery " + queryFlag, 15000);
+            if (!queryResult.Success)
             {
                 RemoteViewerLog.Error("WindowsWakeCapabilityManager",
                     "powercfg device query failed | query=" + Safe(queryFlag)
-                    + " | exitCode=" + process.ExitCode.ToString(CultureInfo.InvariantCulture)
-                    + " | error=" + Safe(process.ErrorText));
+                    + " | exitCode=" + queryResult.ExitCode.ToString(CultureInfo.InvariantCulture)
+                    + " | error=" + Safe(queryResult.ErrorText));
                 return result;
             }
 
             // Line endings are normalized to \n, then the output is split, each line is trimmed
             // and blank lines are dropped. Duplicate names collapse in the set.
-            string[] lines = (process.StandardOutput ?? String.Empty).Replace("\r\n", "\n").Replace('\r', '\n').Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] lines = (queryResult.StandardOutput ?? String.Empty).Replace("\r\n", "\n").Replace('\r', '\n').Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
             foreach (string line in lines)
             {
                 string value = (line ?? String.Empty).Trim();
@@ -521,11 +520,11 @@ namespace ClientService
         /// Any failure to read or convert returns an empty string, so one bad property never drops
         /// the whole row.
         /// </summary>
-        private static string SafeManagementString(ManagementObject value, string propertyName)
+        private static string SafeManagementString(ManagementObject managementObject, string propertyName)
         {
             try
             {
-                object raw = value[propertyName];
+                object raw = managementObject[propertyName];
                 return raw == null ? String.Empty : Convert.ToString(raw, CultureInfo.InvariantCulture) ?? String.Empty;
             }
             catch
@@ -537,11 +536,11 @@ namespace ClientService
         /// <summary>
         /// Missing, unreadable or non-numeric values become 0, which equals SettingUnsupported.
         /// </summary>
-        private static uint SafeManagementUInt32(ManagementObject value, string propertyName)
+        private static uint SafeManagementUInt32(ManagementObject managementObject, string propertyName)
         {
             try
             {
-                object raw = value[propertyName];
+                object raw = managementObject[propertyName];
                 if (raw == null) return 0;
                 return Convert.ToUInt32(raw, CultureInfo.InvariantCulture);
             }
@@ -642,8 +641,8 @@ namespace ClientService
         {
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (String.IsNullOrWhiteSpace(windows)) windows = Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows";
-            string sysnative = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
-            return Path.Combine(windows, sysnative, "WindowsPowerShell", "v1.0", "powershell.exe");
+            string systemFolder = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
+            return Path.Combine(windows, systemFolder, "WindowsPowerShell", "v1.0", "powershell.exe");
         }
 
         /// <summary>
@@ -654,8 +653,8 @@ namespace ClientService
         {
             string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             if (String.IsNullOrWhiteSpace(windows)) windows = Environment.GetEnvironmentVariable("SystemRoot") ?? @"C:\Windows";
-            string sysnative = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
-            return Path.Combine(windows, sysnative, executable);
+            string systemFolder = Environment.Is64BitOperatingSystem && !Environment.Is64BitProcess ? "Sysnative" : "System32";
+            return Path.Combine(windows, systemFolder, executable);
         }
 
         /// <summary>

@@ -302,7 +302,7 @@ namespace ClientService
         private async Task<T> SendAsync<T>(HttpMethod method, string path, Dictionary<string, object> body, CancellationToken ct) where T : class
         {
             HttpStatusCode status;
-            string text;
+            string responseText;
             using (HttpRequestMessage request = new HttpRequestMessage(method, _baseUrl + path))
             {
                 if (body != null)
@@ -330,7 +330,7 @@ namespace ClientService
                         Task<string> read = response.Content.ReadAsStringAsync();
                         if (await Task.WhenAny(read, Task.Delay(_http.Timeout, ct)).ConfigureAwait(false) != read)
                             throw new TimeoutException("The portal's answer did not arrive in time.");
-                        text = await read.ConfigureAwait(false);
+                        responseText = await read.ConfigureAwait(false);
                     }
                     catch (Exception ex) when (!ct.IsCancellationRequested)
                     {
@@ -342,7 +342,7 @@ namespace ClientService
             T result = null;
             try
             {
-                result = new JavaScriptSerializer().Deserialize<T>(text);
+                result = new JavaScriptSerializer().Deserialize<T>(responseText);
             }
             catch (Exception)
             {

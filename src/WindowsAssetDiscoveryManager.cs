@@ -233,9 +233,9 @@ namespace ClientService
         private static List<IPAddress> ParseAddresses(AssetDiscoveryJob job)
         {
             List<IPAddress> addresses = new List<IPAddress>();
-            foreach (string text in job.Addresses ?? new List<string>())
+            foreach (string entry in job.Addresses ?? new List<string>())
             {
-                if (!IPAddress.TryParse((text ?? string.Empty).Trim(), out IPAddress address)) throw new ArgumentException("invalid address: " + text);
+                if (!IPAddress.TryParse((entry ?? string.Empty).Trim(), out IPAddress address)) throw new ArgumentException("invalid address: " + entry);
                 addresses.Add(address);
             }
 

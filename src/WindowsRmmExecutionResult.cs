@@ -2,10 +2,6 @@
  * Declares a mutable result holder whose text fields start as empty strings, never null, until
  * assigned.
  */
-using System.Collections.Concurrent;
-using System.Security.AccessControl;
-using System.Security.Principal;
-
 namespace ClientService
 {
     internal sealed class WindowsRmmExecutionResult
