@@ -472,14 +472,14 @@ namespace ClientService
             return canonical + "." + visible.TrimStart('.');
         }
 
-        private async System.Threading.Tasks.Task SendClipboardPasteShortcutThroughSessionHelperAsync(string techId, System.Threading.CancellationToken ct)
+        private async Task SendClipboardPasteShortcutThroughSessionHelperAsync(string techId, CancellationToken ct)
         {
             if (string.IsNullOrWhiteSpace(techId))
             {
                 throw new InvalidOperationException("Clipboard paste is missing the technician session id.");
             }
 
-            string[] paste = new string[]
+            string[] pasteKeyCommands = new string[]
             {
                 "Screens\u001F" + techId + "\u001FKeyPress\u001FKeyDown\u001F224",
                 "Screens\u001F" + techId + "\u001FKeyPress\u001FKeyDown\u001F25",
@@ -487,7 +487,7 @@ namespace ClientService
                 "Screens\u001F" + techId + "\u001FKeyPress\u001FKeyUp\u001F224"
             };
 
-            foreach (string command in paste)
+            foreach (string command in pasteKeyCommands)
             {
                 await RouteScreenInputAsync(command, ct).ConfigureAwait(false);
             }

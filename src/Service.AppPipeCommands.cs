@@ -69,7 +69,6 @@ namespace ClientService
                     "command=" + commandType + " | previousAppConnected=" + wasConnectedBeforeCommand + " | currentAppConnected=true | " +
                     "lastAppSeenUtc=" + inboundSeenUtc.ToString("O", CultureInfo.InvariantCulture) + " | " +
                     "preventsTransientAppDisconnectedHostFallback=true | " +
-                    "previousV10BounceProof=service-switch-host-app-disconnected-helper-fallback-before-viewer-split | " +
                     "proofBoundary=service-app-pipe-inbound-command-marks-app-connected-immediately");
             }
 
@@ -475,10 +474,10 @@ namespace ClientService
             }
             else if (commandType == "CursorShape")
             {
-                string cursorClientId = parts.Length > 1 ? (parts[1] ?? string.Empty).Trim() : string.Empty;
+                string cursorId = parts.Length > 1 ? (parts[1] ?? string.Empty).Trim() : string.Empty;
                 // The cursor identifier is forwarded to every active screen viewer. Without an
                 // identifier or a socket client, the message is dropped.
-                if (string.IsNullOrEmpty(cursorClientId) || _clientSockets == null)
+                if (string.IsNullOrEmpty(cursorId) || _clientSockets == null)
                 {
                     return;
                 }
@@ -502,7 +501,7 @@ namespace ClientService
                     // Screens channel.
                     try
                     {
-                        string msg = viewerConnectionId + "\u001FCursor\u001F" + cursorClientId;
+                        string msg = viewerConnectionId + "\u001FCursor\u001F" + cursorId;
                         await _clientSockets.SendDataToTechnicianAsync("Screens", msg, ct, false).ConfigureAwait(false);
                     }
                     catch
@@ -673,7 +672,7 @@ namespace ClientService
                 {
                     return;
                 }
-                string live = (firstname + " " + surname).Trim();
+                string senderName = (firstname + " " + surname).Trim();
 
                 string remainder = string.Join("\u001F", parts.Skip(2));
 
@@ -686,8 +685,8 @@ namespace ClientService
                 // The local client ID is inserted after the technician ID only when it is known,
                 // so the two layouts differ by one field.
                 string forwarded = string.IsNullOrWhiteSpace(localClientId)
-                    ? targetTechId + "\u001F" + live + "\u001F" + remainder
-                    : targetTechId + "\u001F" + localClientId + "\u001F" + live + "\u001F" + remainder;
+                    ? targetTechId + "\u001F" + senderName + "\u001F" + remainder
+                    : targetTechId + "\u001F" + localClientId + "\u001F" + senderName + "\u001F" + remainder;
 
                 await _clientSockets.SendDataToTechnicianAsync("Chat", forwarded, ct).ConfigureAwait(false);
             }

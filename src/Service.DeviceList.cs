@@ -35,8 +35,8 @@ namespace ClientService
         /// starts are not awaited, so their results can only appear in a later call. Passing
         /// requestBrokerRefresh as false sends without asking the broker for another list.
         /// </summary>
-        internal async System.Threading.Tasks.Task SendDeviceListToAppAsync(
-            System.Threading.CancellationToken ct,
+        internal async Task SendDeviceListToAppAsync(
+            CancellationToken ct,
             bool requestBrokerRefresh = true)
         {
             var profile = ProfileReg.ReadUserProfile();
@@ -124,7 +124,7 @@ namespace ClientService
             }
 
             bool shouldFetchPortalCache = false;
-            DateTime nowUtc0 = DateTime.UtcNow;
+            DateTime nowUtc = DateTime.UtcNow;
             // The cached list, the backoff time, the cache timestamp and the in-flight flag are
             // read and set together under this lock, so only one caller at a time can claim the
             // fetch.
@@ -138,8 +138,8 @@ namespace ClientService
                 // result older than PortalFreshnessWindow, and no fetch already running. Setting
                 // _portalFetchInFlight inside the lock stops a second concurrent send from
                 // starting another one.
-                bool inBackoff = nowUtc0 < _portalBackoffUntilUtc;
-                bool cacheFreshEnough = ((nowUtc0 - _portalCachedUtc) < PortalFreshnessWindow);
+                bool inBackoff = nowUtc < _portalBackoffUntilUtc;
+                bool cacheFreshEnough = ((nowUtc - _portalCachedUtc) < PortalFreshnessWindow);
                 if (!inBackoff && !cacheFreshEnough && !_portalFetchInFlight)
                 {
                     _portalFetchInFlight = true;
@@ -149,7 +149,7 @@ namespace ClientService
                 {
                     // reason names the first condition that blocked the fetch, checked in the
                     // order backoff, freshness, in-flight.
-                    TraceDeviceList("SendDeviceListToAppAsync", "portal fetch skipped | reason=" + (inBackoff ? "rate-limit-backoff" : cacheFreshEnough ? "cached-result-still-fresh" : "fetch-already-in-flight") + " | backoffRemainingMs=" + (!inBackoff ? "0" : ((long)(_portalBackoffUntilUtc - nowUtc0).TotalMilliseconds).ToString(CultureInfo.InvariantCulture)) + " | cachedDeviceCount=" + (_portalCachedDevices == null ? 0 : _portalCachedDevices.Count).ToString(CultureInfo.InvariantCulture) + " | proofBoundary=device-list-portal-call-throttled");
+                    TraceDeviceList("SendDeviceListToAppAsync", "portal fetch skipped | reason=" + (inBackoff ? "rate-limit-backoff" : cacheFreshEnough ? "cached-result-still-fresh" : "fetch-already-in-flight") + " | backoffRemainingMs=" + (!inBackoff ? "0" : ((long)(_portalBackoffUntilUtc - nowUtc).TotalMilliseconds).ToString(CultureInfo.InvariantCulture)) + " | cachedDeviceCount=" + (_portalCachedDevices == null ? 0 : _portalCachedDevices.Count).ToString(CultureInfo.InvariantCulture) + " | proofBoundary=device-list-portal-call-throttled");
                 }
             }
 
@@ -696,7 +696,7 @@ namespace ClientService
         private static string DeviceDateText(DateTime value)
         {
             // A DateTime.MinValue time marks a missing value and becomes an empty field.
-            if (value == DateTime.MinValue || value == default(DateTime))
+            if (value == DateTime.MinValue)
                 return string.Empty;
 
             // The "O" round-trip format of a UTC value ends in Z, so every date field reaches the

@@ -85,12 +85,10 @@ namespace ClientService
         /// </summary>
         private static void AppendRemoteViewerDiagnosticLog(string fileName, string line)
         {
-            // 0982-perf: these three Service diagnostic logs (APP_PIPE, HELPER_TICK,
-            // HELPER_PIPE) are pure diagnostics — never read for correctness — yet they
-            // each rewrote the same multi-MB logs every second in steady state, stealing
-            // disk bandwidth and SSD write endurance. They are now opt-in via
-            // RemoteViewerLog.Verbose and no-op otherwise. The conditional lives inside
-            // this single chokepoint rather than at the ~50 call sites.
+            // These Service diagnostic logs (APP_PIPE, HELPER_TICK, HELPER_PIPE) are pure
+            // diagnostics, never read for correctness, and would rewrite multi-MB logs every
+            // second in steady state. They are written only at RemoteViewerLog.Verbose. The
+            // check lives in this one place rather than at the ~50 call sites.
             if (!RemoteViewerLog.IsEnabled(RemoteViewerLogLevel.Verbose))
             {
                 return;
@@ -241,9 +239,7 @@ namespace ClientService
 
                     try
                     {
-                        DateTime exitTime = exitedProcess.ExitTime;
-                        exitTime = exitTime.ToUniversalTime();
-                        exitTimeUtc = exitTime.ToString("O");
+                        exitTimeUtc = exitedProcess.ExitTime.ToUniversalTime().ToString("O");
                     }
                     catch
                     {
@@ -359,10 +355,9 @@ namespace ClientService
                 EnsureSessionHelperRunning();
 
                 bool wasAlreadyActive;
-                bool activeHostFlag;
                 // The out flag is not used; only the boolean result matters, and it is false
                 // whenever the id is blank because of the short-circuit.
-                wasAlreadyActive = !string.IsNullOrWhiteSpace(normalizedTechId) && TryGetActiveScreenViewerHost(normalizedTechId, out activeHostFlag);
+                wasAlreadyActive = !string.IsNullOrWhiteSpace(normalizedTechId) && TryGetActiveScreenViewerHost(normalizedTechId, out _);
                 if (!string.IsNullOrWhiteSpace(normalizedTechId) && !wasAlreadyActive)
                 {
                     RegisterActiveScreenViewer(normalizedTechId, true);
@@ -618,7 +613,7 @@ namespace ClientService
                                                    (IsSecureInteractiveDesktop(cachedHelperDesktop) ||
                                                     (!string.IsNullOrWhiteSpace(cachedHelperDesktop) && !IsDefaultInteractiveDesktop(cachedHelperDesktop)));
 
-                // 0982-cadfix: a helper report delivered right as the screen switch is committed can already be recorded. Do
+                // A helper report delivered right as the screen switch is committed can already be recorded. Do
                 // not re-refresh the desktop evidence in that case because that could overwrite short-lived Winlogon/secure
                 // desktop information with a later lagging sample. Only refresh when no usable secure-desktop evidence is cached.
                 if (cachedEffectiveDesktopIsSecure || cachedHelperDesktopIsSecure)
@@ -689,7 +684,7 @@ namespace ClientService
                     credentialUiFirstSeenUtc = DateTime.UtcNow;
                 }
 
-                // 0982-cadfix: CAD/SAS wants actual evidence of the secure/lock desktop. Credential UI by itself does not count,
+                // CAD/SAS wants actual evidence of the secure/lock desktop. Credential UI by itself does not count,
                 // because an unattended machine can show the normal post-password startup UI or the ordinary lock screen/background
                 // directly on an ordinary graphical desktop. Waiting for that ready signal keeps the technician from being left on
                 // the Default preview and starts/switches the viewer on the true active desktop.
@@ -1137,7 +1132,7 @@ namespace ClientService
                 }
             }
 
-            // 0982-lag-trace: trace each queued item before the fast dispatcher. A
+            // Trace each queued item before the fast dispatcher. A
             // ButtonDown that waits behind many MouseMoves is the classic "input eventually
             // replays late" signature.
             if (InputLagTrace.IsInputPayload(command))
@@ -1330,16 +1325,15 @@ namespace ClientService
         /// </summary>
         public async Task SendPipeCommandToAppAsync(string command, CancellationToken ct)
         {
-            // Use the hardened sender (default 3000 ms connect timeout). Existing
-            // direct, non-retrying callers (e.g. APP_VIEWER_ACTIVE/SECURE_DESKTOP_LOCK
-            // notices) keep their original timing.
+            // One attempt with a 3000 ms connect timeout, as the direct, non-retrying
+            // callers (e.g. APP_VIEWER_ACTIVE/SECURE_DESKTOP_LOCK notices) need.
             await _appPipeSender.SendAsync(command, ct, 3000).ConfigureAwait(false);
         }
 
-        // See PipeCommandSender.SendWithRetryAsync for the semantics. Used for the
+        // See OrderedPipeCommandSender.SendWithRetryAsync for the semantics. Used for the
         // session-scoped Winlogon/lock hand-off commands, sent from a single-shot
-        // service thread that previously gave up after one untimed connect.
-        public async Task SendPipeCommandToAppWithRetryAsync(string command, CancellationToken ct, int attempts = 20, int delayMs = 250, int connectTimeoutMs = 3000, int maxTotalMs = 2500)
+        // service thread.
+        public async Task SendPipeCommandToAppWithRetryAsync(string command, CancellationToken ct, int attempts = 20, int delayMs = 250, int connectTimeoutMs = 3000, int maxTotalMs = SessionHelperStartupGraceMs)
         {
             // The retry, delay, connect-timeout and total-time limits are passed through
             // unchanged; with the defaults this is up to 20 attempts 250 ms apart, a 3000 ms

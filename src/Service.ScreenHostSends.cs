@@ -344,13 +344,13 @@ namespace ClientService
 		}
 
 		/// <summary>
-		/// realParams index 1 is the subcommand and indexes 2 onward form the payload; index 0 is
+		/// signalFields index 1 is the subcommand and indexes 2 onward form the payload; index 0 is
 		/// not read here. For example, ["x","IceCandidate","a","b"] yields the subcommand
 		/// IceCandidate and the payload "a" + U+001F + "b", which restores a payload that was split
 		/// on the separator. The host comes from the viewer pinned for techId, not from
 		/// ShouldUseSessionHelperForScreens.
 		/// </summary>
-		private async Task RouteTimeCriticalWebRtcSignalAsync(string techId, string[] realParams, CancellationToken ct)
+		private async Task RouteTimeCriticalWebRtcSignalAsync(string techId, string[] signalFields, CancellationToken ct)
 		{
 			if (string.IsNullOrWhiteSpace(techId))
 			{
@@ -360,8 +360,8 @@ namespace ClientService
 
 			// A missing or null subcommand becomes empty, which IsTimeCriticalWebRtcSignal rejects
 			// without a null dereference.
-			string subCommand = realParams.Length > 1 ? (realParams[1] ?? string.Empty) : string.Empty;
-			string payload = realParams.Length > 2 ? string.Join("\u001F", realParams.Skip(2)) : string.Empty;
+			string subCommand = signalFields.Length > 1 ? (signalFields[1] ?? string.Empty) : string.Empty;
+			string payload = signalFields.Length > 2 ? string.Join("\u001F", signalFields.Skip(2)) : string.Empty;
 			// Subcommands that are not time-critical return silently with no trace and are not
 			// routed by this method.
 			if (!IsTimeCriticalWebRtcSignal(subCommand)) return;

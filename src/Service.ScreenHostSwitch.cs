@@ -206,7 +206,7 @@ namespace ClientService
                     }
                     else
                     {
-                        TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "skipped App ScreenNum/InputReset during redundant already-on-App refresh so Answer/Ice cannot be blocked behind nonessential App pipe commands | techId=" + alreadyTechId + " | screenHost=App | screenIndex=" + alreadyScreenIndex.ToString(CultureInfo.InvariantCulture) + " | inputHost=Helper | previousV12AppScreenNumBlockedMsApprox=2615 | proofBoundary=service-switch-host-already-on-app-skip-nonessential-screen-num-inputreset");
+                        TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "skipped App ScreenNum/InputReset during redundant already-on-App refresh so Answer/Ice cannot be blocked behind nonessential App pipe commands | techId=" + alreadyTechId + " | screenHost=App | screenIndex=" + alreadyScreenIndex.ToString(CultureInfo.InvariantCulture) + " | inputHost=Helper | proofBoundary=service-switch-host-already-on-app-skip-nonessential-screen-num-inputreset");
                     }
                     TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "same-host same-desktop refresh completed without StartScreens or ReceiverCapabilities replay | techId=" + alreadyTechId + " | screenHost=" + (useHelper ? "Helper" : "App") + " | proofBoundary=service-switch-host-same-host-same-desktop-light-refresh-complete");
                 }
@@ -214,7 +214,6 @@ namespace ClientService
                 {
                     // When Helper already captured this viewer, the Helper sender follows the current input desktop
                     // itself, so the viewer is only marked as started again instead of stopping and restarting Screens.
-                    var currentDesktopForForcedSwitch = currentDesktopForAlreadyOnRequestedHost;
                     // The same-desktop case is already handled above, so this branch is reached
                     // for a Helper viewer, started at least once, whose desktop changed since that
                     // start. A viewer that was never started falls through to the full
@@ -230,8 +229,8 @@ namespace ClientService
                         ForceSessionHelperForSecureDesktop(TimeSpan.FromSeconds(90));
                         // Recording the current desktop means a later forced request on this same
                         // desktop takes the suppression branch above.
-                        MarkActiveScreenViewerStarted(alreadyTechId, true, currentDesktopForForcedSwitch, DateTime.UtcNow);
-                        TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "suppressed same-Helper forced restart during desktop change because Helper native sender captures current input desktop per frame | techId=" + alreadyTechId + " | screenHost=Helper | lastStartedDesktop=" + alreadyLastStartedDesktopForRequestedHost + " | currentDesktop=" + currentDesktopForForcedSwitch + " | desktopChangedSinceLastStart=" + (!string.Equals(alreadyLastStartedDesktopForRequestedHost ?? string.Empty, currentDesktopForForcedSwitch ?? string.Empty, StringComparison.OrdinalIgnoreCase)).ToString() + " | StartScreensSuppressed=true | ReceiverCapabilitiesReplaySuppressed=true | TechnicianReceiverCloseSuppressed=true | ScreenNumInputResetSuppressed=true | proofBoundary=service-switch-host-same-helper-desktop-change-force-restart-suppressed");
+                        MarkActiveScreenViewerStarted(alreadyTechId, true, currentDesktopForAlreadyOnRequestedHost, DateTime.UtcNow);
+                        TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "suppressed same-Helper forced restart during desktop change because Helper native sender captures current input desktop per frame | techId=" + alreadyTechId + " | screenHost=Helper | lastStartedDesktop=" + alreadyLastStartedDesktopForRequestedHost + " | currentDesktop=" + currentDesktopForAlreadyOnRequestedHost + " | desktopChangedSinceLastStart=" + (!string.Equals(alreadyLastStartedDesktopForRequestedHost ?? string.Empty, currentDesktopForAlreadyOnRequestedHost ?? string.Empty, StringComparison.OrdinalIgnoreCase)).ToString() + " | StartScreensSuppressed=true | ReceiverCapabilitiesReplaySuppressed=true | TechnicianReceiverCloseSuppressed=true | ScreenNumInputResetSuppressed=true | proofBoundary=service-switch-host-same-helper-desktop-change-force-restart-suppressed");
                     }
                     else
                     {
@@ -239,7 +238,7 @@ namespace ClientService
                         // pause follows. A cancellation during the pause propagates out of the
                         // method after the close has already been sent.
                         await SendTechnicianNativeReceiverCloseForScreenHostSwitchAsync(alreadyTechId, useHelper ? "Helper" : "App", useHelper ? "Helper" : "App", "same-screen-host-force-restart-before-new-offer", ct).ConfigureAwait(false);
-                        try { await Task.Delay(150, ct).ConfigureAwait(false); } catch (OperationCanceledException) { throw; }
+                        await Task.Delay(150, ct).ConfigureAwait(false);
                         // StartScreens goes only to the requested host. For App, the screen number
                         // and input reset reach the Helper through the sidecar setup below
                         // instead.
@@ -251,7 +250,7 @@ namespace ClientService
                         }
                         else
                         {
-                            TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "skipped App ScreenNum/InputReset before ReceiverCapabilities during already-on-App force start so offer creation is not delayed by nonessential App pipe commands | techId=" + alreadyTechId + " | screenHost=App | screenIndex=" + alreadyScreenIndex.ToString(CultureInfo.InvariantCulture) + " | inputHost=Helper | previousV12AppScreenNumBlockedMsApprox=2615 | proofBoundary=service-switch-host-already-on-app-force-start-skip-preoffer-screen-num-inputreset");
+                            TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "skipped App ScreenNum/InputReset before ReceiverCapabilities during already-on-App force start so offer creation is not delayed by nonessential App pipe commands | techId=" + alreadyTechId + " | screenHost=App | screenIndex=" + alreadyScreenIndex.ToString(CultureInfo.InvariantCulture) + " | inputHost=Helper | proofBoundary=service-switch-host-already-on-app-force-start-skip-preoffer-screen-num-inputreset");
                         }
                         // The start record is written before the replay is awaited, with the
                         // current desktop, so a later forced request on this desktop is
@@ -266,7 +265,7 @@ namespace ClientService
                         // StartScreens, so the cached capabilities reach a host that has already
                         // been told to start.
                         await ReplayWebRtcReceiverCapabilitiesToScreenHostAsync(alreadyTechId, useHelper, ct).ConfigureAwait(false);
-                        TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "already-on-requested forced StartScreens completed and cached ReceiverCapabilities replayed | techId=" + alreadyTechId + " | screenHost=" + (useHelper ? "Helper" : "App") + " | currentDesktop=" + currentDesktopForForcedSwitch + " | proofBoundary=service-switch-host-already-on-requested-force-start-after-replay");
+                        TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "already-on-requested forced StartScreens completed and cached ReceiverCapabilities replayed | techId=" + alreadyTechId + " | screenHost=" + (useHelper ? "Helper" : "App") + " | currentDesktop=" + currentDesktopForAlreadyOnRequestedHost + " | proofBoundary=service-switch-host-already-on-requested-force-start-after-replay");
                     }
                 }
                 else
@@ -320,12 +319,11 @@ namespace ClientService
                 var oldUseHelper = viewer.LastStartedUseHelper;
                 var oldScreenHostForThisViewer = oldUseHelper ? "Helper" : "App";
                 var newScreenHostForThisViewer = useHelper ? "Helper" : "App";
-                string currentDesktopForLog;
-                // The desktop read here is also the one recorded for the viewer's new start, not
-                // only logged.
+                string currentDesktopAtSwitch;
+                // The desktop read here is also the one recorded for the viewer's new start.
                 lock (_stateSync)
                 {
-                    currentDesktopForLog = _currentDesktop ?? string.Empty;
+                    currentDesktopAtSwitch = _currentDesktop ?? string.Empty;
                 }
                 TraceScreenRoute(
                     "SwitchActiveScreenHostCoreAsync",
@@ -334,7 +332,7 @@ namespace ClientService
                     " | oldScreenHost=" + oldScreenHostForThisViewer +
                     " | newScreenHost=" + newScreenHostForThisViewer +
                     " | forceStartRequestedHost=" + forceStartRequestedHost.ToString() +
-                    " | currentDesktop=" + currentDesktopForLog +
+                    " | currentDesktop=" + currentDesktopAtSwitch +
                     " | appConnectedAtSwitchEntry=" + appConnectedAtSwitchEntry.ToString() +
                     " | helperFallbackForDisconnectedApp=" + helperFallbackForDisconnectedApp.ToString() +
                     " | helperSidecarMustNotBlockWebRtc=true | oldHostStopWillBeBestEffort=true | technicianReceiverWillBeClosedBeforeNewOffer=true | proofBoundary=service-switch-host-real-change-enter");
@@ -344,7 +342,7 @@ namespace ClientService
                 // viewer's host not yet updated.
                 await SendTechnicianNativeReceiverCloseForScreenHostSwitchAsync(techId, oldScreenHostForThisViewer, newScreenHostForThisViewer, "real-screen-host-change-before-new-offer", ct).ConfigureAwait(false);
 
-                try { await Task.Delay(150, ct).ConfigureAwait(false); } catch (OperationCanceledException) { throw; }
+                await Task.Delay(150, ct).ConfigureAwait(false);
 
                 // The viewer's host is set to the requested one before any start command, and
                 // Helper is made to run before commands are sent to it.
@@ -369,16 +367,16 @@ namespace ClientService
                     // recorded right after it. ScreenNum and InputReset still reach the Helper
                     // through the sidecar setup, which is not awaited.
                     await SendPipeCommandToScreenHostAsync(startCommand, false, ct, suppressTechnicianViewerRefresh: true).ConfigureAwait(false);
-                    MarkActiveScreenViewerStarted(techId, false, currentDesktopForLog, DateTime.UtcNow);
+                    MarkActiveScreenViewerStarted(techId, false, currentDesktopAtSwitch, DateTime.UtcNow);
                     EnsureSessionHelperRunning();
                     FireAndForgetHelperSidecarScreenSetup("SwitchActiveScreenHostCoreAsync.RealChange.HelperToApp.PreOfferFastPath", techId, screenNumCommand, inputResetCommand);
-                    TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "Helper->App fast path skipped App ScreenNum/InputReset before ReceiverCapabilities so App offer creation is not delayed by nonessential App pipe commands | techId=" + techId + " | oldScreenHost=Helper | newScreenHost=App | screenIndex=" + screenIndex.ToString(CultureInfo.InvariantCulture) + " | inputHost=Helper | StartScreensAlreadySent=true | AppScreenNumBeforeOfferSkipped=true | AppInputResetBeforeOfferSkipped=true | previousV12AppScreenNumBlockedMsApprox=2615 | proofBoundary=service-helper-to-app-skip-preoffer-app-screen-num-inputreset");
+                    TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "Helper->App fast path skipped App ScreenNum/InputReset before ReceiverCapabilities so App offer creation is not delayed by nonessential App pipe commands | techId=" + techId + " | oldScreenHost=Helper | newScreenHost=App | screenIndex=" + screenIndex.ToString(CultureInfo.InvariantCulture) + " | inputHost=Helper | StartScreensAlreadySent=true | AppScreenNumBeforeOfferSkipped=true | AppInputResetBeforeOfferSkipped=true | proofBoundary=service-helper-to-app-skip-preoffer-app-screen-num-inputreset");
                     TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "BEFORE replaying cached ReceiverCapabilities after requested host start | techId=" + techId + " | screenHost=App | helperSidecarMustNotBlockWebRtc=true | technicianReceiverClosedBeforeNewOffer=true | cache=" + BuildReceiverCapabilitiesCacheTrace(techId) + " | proofBoundary=service-switch-host-before-replay-receiver-capabilities");
                     await ReplayWebRtcReceiverCapabilitiesToScreenHostAsync(techId, false, ct).ConfigureAwait(false);
                     TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "AFTER replaying cached ReceiverCapabilities after requested host start | techId=" + techId + " | screenHost=App | helperSidecarMustNotBlockWebRtc=true | technicianReceiverClosedBeforeNewOffer=true | cache=" + BuildReceiverCapabilitiesCacheTrace(techId) + " | routeQueueReleasedImmediatelyForAnswerAndIce=true | proofBoundary=service-switch-host-after-replay-receiver-capabilities");
 
                     var stopOldHostCommandFastPath = "Screens\u001F" + techId + "\u001FStopScreensForHostSwitch";
-                    TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "returning ordered route queue immediately after App ReceiverCapabilities replay; old Helper stop delayed outside route queue so Technician Answer/Ice can route immediately | techId=" + techId + " | oldScreenHost=Helper | newScreenHost=App | oldHelperStopDelayedMs=350 | AppScreenNumBeforeOfferSkipped=true | AppInputResetBeforeOfferSkipped=true | duplicatePostReplayInputResetSkipped=true | duplicateAfterStopHelperSidecarSkipped=true | technicianRefreshSkipped=true | previousV11AnswerRouteDelayMsApprox=468 | previousV12AppScreenNumBlockedMsApprox=2615 | proofBoundary=service-helper-to-app-release-route-queue-before-old-helper-stop");
+                    TraceScreenRoute("SwitchActiveScreenHostCoreAsync", "returning ordered route queue immediately after App ReceiverCapabilities replay; old Helper stop delayed outside route queue so Technician Answer/Ice can route immediately | techId=" + techId + " | oldScreenHost=Helper | newScreenHost=App | oldHelperStopDelayedMs=350 | AppScreenNumBeforeOfferSkipped=true | AppInputResetBeforeOfferSkipped=true | duplicatePostReplayInputResetSkipped=true | duplicateAfterStopHelperSidecarSkipped=true | technicianRefreshSkipped=true | proofBoundary=service-helper-to-app-release-route-queue-before-old-helper-stop");
                     // The old Helper is stopped on the thread pool after 350 ms, with no
                     // cancellation token and bestEffortFail set. This method does not await it, so
                     // the next viewer, or the caller, proceeds while the stop is still pending.
@@ -399,7 +397,7 @@ namespace ClientService
                 await SendPipeCommandToScreenHostAsync(screenNumCommand, useHelper, ct, suppressTechnicianViewerRefresh: true).ConfigureAwait(false);
                 await SendPipeCommandToScreenHostAsync(inputResetCommand, useHelper, ct, suppressTechnicianViewerRefresh: true).ConfigureAwait(false);
 
-                MarkActiveScreenViewerStarted(techId, useHelper, currentDesktopForLog, DateTime.UtcNow);
+                MarkActiveScreenViewerStarted(techId, useHelper, currentDesktopAtSwitch, DateTime.UtcNow);
 
                 // For App, the Helper is still kept running and given the screen setup as a
                 // sidecar, without being awaited.

@@ -223,10 +223,10 @@ namespace ClientService
                 // overload, unlike the hard-stop path that preserves receiver capabilities.
                 UnregisterActiveScreenViewer(normalizedTechId);
 
-                string legacyStopCommand = "Screens\u001F" + normalizedTechId + "\u001FStopScreens";
+                string stopCommand = "Screens\u001F" + normalizedTechId + "\u001FStopScreens";
                 // The stop goes to both hosts because the viewer record that named the host has
                 // just been removed.
-                await SendStopToAllScreenHostsAsync(legacyStopCommand, ct).ConfigureAwait(false);
+                await SendStopToAllScreenHostsAsync(stopCommand, ct).ConfigureAwait(false);
 
                 // Keep the session Helper ready after a panel stop.
                 EnsureSessionHelperRunning();
@@ -476,10 +476,10 @@ namespace ClientService
             {
                 DateTime idleNowUtc = DateTime.UtcNow;
                 string idleForceUntil;
-                // Example: the authentication state file is unreadable at 12:00:00, so Helper is
-                // forced until 12:00:08. When the file is readable, the value is null and the
+                // Example: the user is not logged in and unlocked at 12:00:00, so Helper is
+                // forced until 12:00:08. When the user is, the value is null and the
                 // existing force window is left unchanged.
-                var forceUntilUtc = isUserAuthenticationStateFileReadable() ? (DateTime?)null : idleNowUtc.AddSeconds(8);
+                var forceUntilUtc = IsLoggedInAndUnlocked() ? (DateTime?)null : idleNowUtc.AddSeconds(8);
                 // The force window is written and read back under the lock, so the trace shows the
                 // value actually stored.
                 lock (_stateSync)
@@ -502,7 +502,7 @@ namespace ClientService
                 return;
             }
 
-            string alreadyNormalized = (SessionHelperCoordinator.NormalizeDesktop(GetPersistedHelperDesktop()));
+            string alreadyNormalized = DesktopNames.NormalizeDesktop(GetLastReportedHelperDesktop());
             // For Helper, any non-empty persisted desktop counts as already in place, whether
             // secure or not. For App, only a desktop accepted by IsDefaultInteractiveDesktop does.
             bool alreadyInDesired = useHelper
@@ -560,7 +560,7 @@ namespace ClientService
                 nameof(SwitchActiveScreenHostCoreAsync),
                 "helper/app host switch completed without stopping existing capture process" +
                 " | useHelper=" + useHelper.ToString() +
-                " | currentDesktop=" + GetPersistedHelperDesktop() +
+                " | currentDesktop=" + GetLastReportedHelperDesktop() +
                 " | proofBoundary=" + (useHelper ? "service-helper-host-started-no-stop" : "service-normal-host-started-no-stop"));
         }
 
@@ -975,8 +975,7 @@ namespace ClientService
                                                (!string.IsNullOrWhiteSpace(currentDesktopSnapshot) && !IsDefaultInteractiveDesktop(currentDesktopSnapshot));
             }
 
-            // Despite its name, this flag tests the newly reported desktop, not the previous one.
-            bool previousDesktopWasDefaultInput = IsDefaultInteractiveDesktop(requestedDesktopInput);
+            bool reportedDesktopIsDefault = IsDefaultInteractiveDesktop(requestedDesktopInput);
 
             // Secure is judged the same way as elsewhere: explicitly secure, or non-empty and not
             // the default desktop.
@@ -986,7 +985,7 @@ namespace ClientService
             // A Default report is suspect when any lock sign is present: explicit lock, an active
             // force window, a Locked or LoginWindow state, or a current or previous desktop that
             // is secure.
-            bool lockScreenSessionActiveForDefaultEcho = previousDesktopWasDefaultInput && (
+            bool lockScreenSessionActiveForDefaultEcho = reportedDesktopIsDefault && (
                 explicitLockSnapshot ||
                 forceHelperActiveSnapshot ||
                 currentStateSnapshot == WindowsSessionState.Locked ||
@@ -998,7 +997,7 @@ namespace ClientService
             // window and only without an explicit lock.
             bool appHostHealthyAfterUnlock = preferAppAfterUnlockSnapshot && appHostHealthySnapshot && !explicitLockSnapshot;
             bool authenticatedDefaultDesktop =
-                previousDesktopWasDefaultInput &&
+                reportedDesktopIsDefault &&
                 (HasRecentLoggedInDefaultDesktopProof(helperStateNowUtc) || appHostHealthyAfterUnlock);
 
             ActiveScreenViewerSnapshot[] activeScreenViewersSnapshotPre = GetActiveScreenViewerSnapshot();
@@ -1063,7 +1062,7 @@ namespace ClientService
                 }
             }
 
-            bool desktop_is_secure = IsSecureInteractiveDesktop(requestedDesktopInput) ||
+            bool reportedDesktopIsSecure = IsSecureInteractiveDesktop(requestedDesktopInput) ||
                                      (!string.IsNullOrWhiteSpace(requestedDesktopInput) && !IsDefaultInteractiveDesktop(requestedDesktopInput));
 
             TraceScreenRoute(
@@ -1071,7 +1070,7 @@ namespace ClientService
                 "helperDesktop=" + requestedDesktopInput +
                 " | previousHelperDesktop=" + previousHelperDesktop +
                 " | helperDesktopChanged=" + helperDesktopChanged.ToString() +
-                " | helperDesktopIsSecure=" + desktop_is_secure.ToString() +
+                " | helperDesktopIsSecure=" + reportedDesktopIsSecure.ToString() +
                 " | currentStateSnapshot=" + currentStateSnapshot +
                 " | currentDesktopSnapshot=" + currentDesktopSnapshot +
                 " | currentDesktopIsSecure=" + currentDesktopIsSecure.ToString() +
@@ -1088,7 +1087,7 @@ namespace ClientService
             // When a viewer is already on Helper and the Helper desktop switches to a secure
             // desktop, keep the existing Helper sender alive and only mark the viewer's new
             // desktop. If the active viewer is not on Helper yet, enqueue a switch to Helper.
-            if (helperDesktopChanged && desktop_is_secure && hasActiveScreenViewersPre && hasHelperViewerPre)
+            if (helperDesktopChanged && reportedDesktopIsSecure && hasActiveScreenViewersPre && hasHelperViewerPre)
             {
                 // Existing Helper viewers are not restarted. Their desktop is re-marked so that
                 // RouteScreenNumAsync will treat them as already started on the new desktop.
@@ -1116,7 +1115,7 @@ namespace ClientService
                     " | technicianReceiverCloseSuppressed=true" +
                     " | proofBoundary=service-helper-secure-desktop-change-preserve-existing-helper-sender");
             }
-            else if (helperDesktopChanged && desktop_is_secure && hasActiveScreenViewersPre && !hasHelperViewerPre)
+            else if (helperDesktopChanged && reportedDesktopIsSecure && hasActiveScreenViewersPre && !hasHelperViewerPre)
             {
                 // The follow-up uses the service-wide token, or none, rather than ct, so the
                 // queued switch is tied to _cts instead of to this call.

@@ -10,6 +10,7 @@
  * and re-checks wake configuration every six hours.
  */
 using System;
+using System.Globalization;
 using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
@@ -117,11 +118,11 @@ namespace ClientService
                         bool activeViewersAlreadyPinnedToHelperBeforeLockWait = activeSnapshotAfterLockRefresh.Any(viewer => viewer != null && viewer.UseHelper);
                         if (activeViewersAlreadyPinnedToHelperBeforeLockWait)
                         {
-                            TraceScreenRoute("OnSessionChange.SessionLock", "active viewer is already pinned to Helper; skipping secure desktop wait and skipping host switch | sessionId=" + changeDescription.SessionId + " | activeViewerCount=" + activeSnapshotAfterLockRefresh.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) + " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() + " | waitForSecureDesktopSuppressed=true | SwitchActiveScreenHostSuppressed=true | proofBoundary=service-sessionlock-active-helper-viewer-skip-secure-wait");
+                            TraceScreenRoute("OnSessionChange.SessionLock", "active viewer is already pinned to Helper; skipping secure desktop wait and skipping host switch | sessionId=" + changeDescription.SessionId + " | activeViewerCount=" + activeSnapshotAfterLockRefresh.Length.ToString(CultureInfo.InvariantCulture) + " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() + " | waitForSecureDesktopSuppressed=true | SwitchActiveScreenHostSuppressed=true | proofBoundary=service-sessionlock-active-helper-viewer-skip-secure-wait");
                             return;
                         }
 
-                        TraceScreenRoute("OnSessionChange.SessionLock", "waiting for secure desktop evidence before Helper screen start | sessionId=" + changeDescription.SessionId + " | timeoutMs=" + ((long)SessionLockSecureDesktopWaitTimeout.TotalMilliseconds).ToString(System.Globalization.CultureInfo.InvariantCulture) + " | cancellableByArrivingScreenStart=true | proofBoundary=service-sessionlock-before-secure-desktop-wait");
+                        TraceScreenRoute("OnSessionChange.SessionLock", "waiting for secure desktop evidence before Helper screen start | sessionId=" + changeDescription.SessionId + " | timeoutMs=" + ((long)SessionLockSecureDesktopWaitTimeout.TotalMilliseconds).ToString(CultureInfo.InvariantCulture) + " | cancellableByArrivingScreenStart=true | proofBoundary=service-sessionlock-before-secure-desktop-wait");
                         // The wait gets its own token from BeginSessionLockSecureDesktopWait; End
                         // runs in finally, so it is released on success, timeout, cancellation or
                         // any exception.
@@ -215,7 +216,7 @@ namespace ClientService
                     // switch, so no wait or switch is queued.
                     if (hasActiveHelperPinnedViewerAfterImmediateRefresh)
                     {
-                        TraceScreenRoute("OnSessionChange", "preserving active Helper viewer after unlock/logon; suppressing Helper->App switch to keep lock/PIN/desktop on one WebRTC sender | reason=" + changeDescription.Reason + " | sessionId=" + changeDescription.SessionId + " | appConnectedAfterImmediateRefresh=" + appConnectedAfterImmediateRefresh + " | desiredUseHelperAfterImmediateRefresh=" + desiredUseHelperAfterImmediateRefresh + " | activeViewerCount=" + activeScreenViewerCountAfterImmediateRefresh.ToString(System.Globalization.CultureInfo.InvariantCulture) + " | hasHelperPinnedViewer=true | hasAppPinnedViewer=" + hasActiveAppPinnedViewerAfterImmediateRefresh + " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() + " | helperToAppSwitchSuppressed=true | waitForDefaultDesktopOrAppSuppressed=true | proofBoundary=service-sessionunlock-preserve-active-helper-viewer-no-app-switch");
+                        TraceScreenRoute("OnSessionChange", "preserving active Helper viewer after unlock/logon; suppressing Helper->App switch to keep lock/PIN/desktop on one WebRTC sender | reason=" + changeDescription.Reason + " | sessionId=" + changeDescription.SessionId + " | appConnectedAfterImmediateRefresh=" + appConnectedAfterImmediateRefresh + " | desiredUseHelperAfterImmediateRefresh=" + desiredUseHelperAfterImmediateRefresh + " | activeViewerCount=" + activeScreenViewerCountAfterImmediateRefresh.ToString(CultureInfo.InvariantCulture) + " | hasHelperPinnedViewer=true | hasAppPinnedViewer=" + hasActiveAppPinnedViewerAfterImmediateRefresh + " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() + " | helperToAppSwitchSuppressed=true | waitForDefaultDesktopOrAppSuppressed=true | proofBoundary=service-sessionunlock-preserve-active-helper-viewer-no-app-switch");
                         break;
                     }
 
@@ -223,7 +224,7 @@ namespace ClientService
                     // because the refresh above already chose the App.
                     if (appConnectedAfterImmediateRefresh && !desiredUseHelperAfterImmediateRefresh)
                     {
-                        TraceScreenRoute("OnSessionChange", "skipping redundant post-unlock wait/switch because immediate RefreshWindowsState already selected App and queued any required active-viewer host switch | reason=" + changeDescription.Reason + " | sessionId=" + changeDescription.SessionId + " | appConnectedAfterImmediateRefresh=" + appConnectedAfterImmediateRefresh + " | desiredUseHelperAfterImmediateRefresh=" + desiredUseHelperAfterImmediateRefresh + " | activeViewerCount=" + activeScreenViewerCountAfterImmediateRefresh.ToString(System.Globalization.CultureInfo.InvariantCulture) + " | hasHelperPinnedViewer=" + hasActiveHelperPinnedViewerAfterImmediateRefresh + " | hasAppPinnedViewer=" + hasActiveAppPinnedViewerAfterImmediateRefresh + " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() + " | routeQueueMustRemainOpenForAnswerAndIce=true | previousV9BlockedAnswerRouteBehindWait=true | proofBoundary=service-sessionunlock-skip-redundant-wait-after-refresh-selected-app");
+                        TraceScreenRoute("OnSessionChange", "skipping redundant post-unlock wait/switch because immediate RefreshWindowsState already selected App and queued any required active-viewer host switch | reason=" + changeDescription.Reason + " | sessionId=" + changeDescription.SessionId + " | appConnectedAfterImmediateRefresh=" + appConnectedAfterImmediateRefresh + " | desiredUseHelperAfterImmediateRefresh=" + desiredUseHelperAfterImmediateRefresh + " | activeViewerCount=" + activeScreenViewerCountAfterImmediateRefresh.ToString(CultureInfo.InvariantCulture) + " | hasHelperPinnedViewer=" + hasActiveHelperPinnedViewerAfterImmediateRefresh + " | hasAppPinnedViewer=" + hasActiveAppPinnedViewerAfterImmediateRefresh + " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() + " | routeQueueMustRemainOpenForAnswerAndIce=true | proofBoundary=service-sessionunlock-skip-redundant-wait-after-refresh-selected-app");
                         break;
                     }
 
@@ -395,13 +396,13 @@ namespace ClientService
                 + "\"nativeScreenTransportV1\":true,"
                 + "\"resetNativeReceiverNegotiation\":true,"
                 + "\"closeBeforeNewHostOffer\":true,"
-                + "\"utc\":\"" + DateTime.UtcNow.ToString("o", System.Globalization.CultureInfo.InvariantCulture) + "\""
+                + "\"utc\":\"" + DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture) + "\""
                 + "}";
 
             // The payload is the technician id, the U+001F separator, the word Close, the same
             // separator, then the JSON.
             string payload = techId + "\u001FClose\u001F" + closeJson;
-            TraceScreenRoute("SendTechnicianNativeReceiverCloseForScreenHostSwitchAsync", "BEFORE sending WebRTC Close to Technician before screen host switch | techId=" + techId + " | oldScreenHost=" + (oldScreenHost ?? string.Empty) + " | newScreenHost=" + (newScreenHost ?? string.Empty) + " | reason=" + (reason ?? string.Empty) + " | closePayloadChars=" + closeJson.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) + " | resetNativeReceiverNegotiation=true | jsonBuiltWithoutSystemTextJson=true | proofBoundary=service-technician-close-before-host-switch-before-send");
+            TraceScreenRoute("SendTechnicianNativeReceiverCloseForScreenHostSwitchAsync", "BEFORE sending WebRTC Close to Technician before screen host switch | techId=" + techId + " | oldScreenHost=" + (oldScreenHost ?? string.Empty) + " | newScreenHost=" + (newScreenHost ?? string.Empty) + " | reason=" + (reason ?? string.Empty) + " | closePayloadChars=" + closeJson.Length.ToString(CultureInfo.InvariantCulture) + " | resetNativeReceiverNegotiation=true | jsonBuiltWithoutSystemTextJson=true | proofBoundary=service-technician-close-before-host-switch-before-send");
             try
             {
                 // The send is limited to 1000 ms by a linked source, and it also stops if ct is

@@ -13,6 +13,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -97,7 +98,7 @@ namespace ClientService
                     currentState = _currentWindowsState;
                     currentDesktop = _currentDesktop ?? string.Empty;
                     currentSessionUser = _currentSessionUser ?? string.Empty;
-                    currentSessionId = _currentConsoleSessionId;
+                    currentSessionId = _currentInteractiveSessionId;
                     // Each active viewer becomes "key:screen=N:host=Helper|App", joined with
                     // commas; for example "v1:screen=0:host=Helper,v2:screen=1:host=App".
                     viewerSummary = string.Join(",", _activeScreenViewers.Select(pair =>
@@ -153,7 +154,7 @@ namespace ClientService
 
             try
             {
-                string[] parts = command.Split(new char[] { '\x1F' });
+                string[] parts = command.Split('\u001F');
                 string root = parts.Length > 0 ? (parts[0] ?? string.Empty) : string.Empty;
                 // Field 1 is never reported; with fewer than three fields subCommand is empty.
                 string subCommand = parts.Length > 2 ? (parts[2] ?? string.Empty) : string.Empty;
@@ -269,7 +270,7 @@ namespace ClientService
                     // and HasExited can throw for an inaccessible or disposed process; 0 and -1
                     // mark values that could not be read.
                     int trackedPidForLog = 0;
-                    int trackedSessionIdForLog = -1;
+                    int trackedSessionId = -1;
                     bool hasExited = false;
                     bool liveStatusAvailable = false;
 
@@ -284,11 +285,11 @@ namespace ClientService
 
                     try
                     {
-                        trackedSessionIdForLog = _sessionHelperProcess.SessionId;
+                        trackedSessionId = _sessionHelperProcess.SessionId;
                     }
                     catch
                     {
-                        trackedSessionIdForLog = -1;
+                        trackedSessionId = -1;
                     }
 
                     try
@@ -307,7 +308,7 @@ namespace ClientService
                             "EnsureSessionHelperRunning",
                             "failed reading tracked Helper HasExited; keeping existing tracking and NOT starting another Helper | " +
                             "pid=" + trackedPidForLog.ToString() +
-                            " | trackedSessionId=" + trackedSessionIdForLog.ToString() +
+                            " | trackedSessionId=" + trackedSessionId.ToString() +
                             " | desiredSessionId=" + desiredSessionId.ToString() +
                             " | launchDesktop=" + (_sessionHelperLaunchDesktop ?? string.Empty) +
                             " | error=" + statusEx.GetType().FullName + ": " + statusEx.Message);
@@ -318,14 +319,14 @@ namespace ClientService
                         // A live tracked Helper is kept even when the interactive
                         // session id has changed.
                         if (desiredSessionId != uint.MaxValue &&
-                            trackedSessionIdForLog != -1 &&
-                            trackedSessionIdForLog != unchecked((int)desiredSessionId))
+                            trackedSessionId != -1 &&
+                            trackedSessionId != unchecked((int)desiredSessionId))
                         {
                             TraceScreenRoute(
                                 "EnsureSessionHelperRunning",
                                 "keeping existing tracked helper even though session differs | " +
                                 "pid=" + trackedPidForLog.ToString() +
-                                " | trackedSessionId=" + trackedSessionIdForLog.ToString() +
+                                " | trackedSessionId=" + trackedSessionId.ToString() +
                                 " | desiredSessionId=" + desiredSessionId.ToString() +
                                 " | launchDesktop=" + (_sessionHelperLaunchDesktop ?? string.Empty) +
                                 " | hasActiveScreenViewers=" + hasActiveScreenViewers.ToString() +
@@ -336,7 +337,7 @@ namespace ClientService
                                 "EnsureSessionHelperRunning",
                                 "keeping existing tracked helper even though session differs; NOT killing and NOT starting another Helper | " +
                                 "pid=" + trackedPidForLog.ToString() +
-                                " | trackedSessionId=" + trackedSessionIdForLog.ToString() +
+                                " | trackedSessionId=" + trackedSessionId.ToString() +
                                 " | desiredSessionId=" + desiredSessionId.ToString() +
                                 " | launchDesktop=" + (_sessionHelperLaunchDesktop ?? string.Empty));
                         }
@@ -349,7 +350,7 @@ namespace ClientService
                         "EnsureSessionHelperRunning",
                         "tracked helper has exited; clearing tracked process | " +
                         "pid=" + trackedPidForLog.ToString() +
-                        " | trackedSessionId=" + trackedSessionIdForLog.ToString() +
+                        " | trackedSessionId=" + trackedSessionId.ToString() +
                         " | lastStartedPid=" + _lastSessionHelperStartedPid.ToString() +
                         " | lastSessionId=" + _lastSessionHelperStartedSessionId.ToString() +
                         " | lastDesktop=" + (_lastSessionHelperStartedDesktop ?? string.Empty));
@@ -358,7 +359,7 @@ namespace ClientService
                         "EnsureSessionHelperRunning",
                         "tracked helper has exited; clearing tracked process | " +
                         "pid=" + trackedPidForLog.ToString() +
-                        " | trackedSessionId=" + trackedSessionIdForLog.ToString() +
+                        " | trackedSessionId=" + trackedSessionId.ToString() +
                         " | desiredSessionId=" + desiredSessionId.ToString() +
                         " | lastStartedPid=" + _lastSessionHelperStartedPid.ToString() +
                         " | lastSessionId=" + _lastSessionHelperStartedSessionId.ToString() +
@@ -667,9 +668,9 @@ namespace ClientService
                     TraceSessionHelperLifecycle(
                         "TerminateAllSessionHelperProcessesForStop",
                         "failed terminating Helper during Service stop | pid=" +
-                        pid.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                        pid.ToString(CultureInfo.InvariantCulture) +
                         " | sessionId=" +
-                        sessionId.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                        sessionId.ToString(CultureInfo.InvariantCulture) +
                         " | error=" +
                         ex.GetType().FullName + ": " + ex.Message);
                 }
@@ -690,11 +691,11 @@ namespace ClientService
             TraceSessionHelperLifecycle(
                 "TerminateAllSessionHelperProcessesForStop",
                 "Helper sweep complete at Service stop | found=" +
-                helperProcesses.Length.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                helperProcesses.Length.ToString(CultureInfo.InvariantCulture) +
                 " | terminated=" +
-                terminatedCount.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                terminatedCount.ToString(CultureInfo.InvariantCulture) +
                 " | failed=" +
-                failedCount.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                failedCount.ToString(CultureInfo.InvariantCulture) +
                 " | includesUntrackedHelpers=true | proofBoundary=service-onstop-helper-sweep-complete");
         }
 

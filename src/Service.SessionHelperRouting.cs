@@ -13,6 +13,7 @@ using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq;
 using System.Management;
 using System.Net.Http;
@@ -96,8 +97,8 @@ namespace ClientService
                 {
                     string lockTrace =
                         "helper pipe send abandoned; send lock was not released within timeout | lockWaitMs=" +
-                        lockWaitStopwatch.ElapsedMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                        " | lockTimeoutMs=" + SessionHelperPipeSendLockTimeoutMs.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                        lockWaitStopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) +
+                        " | lockTimeoutMs=" + SessionHelperPipeSendLockTimeoutMs.ToString(CultureInfo.InvariantCulture) +
                         " | command=" + SanitizeTraceCommand(command);
 
                     TraceScreenRoute("SendSessionHelperCommandSerializedAsync", lockTrace);
@@ -106,7 +107,7 @@ namespace ClientService
                     // helper, together with the measured wait and the sanitized command.
                     MarkSessionHelperUnhealthy(
                         "helper-pipe-send-lock-timeout lockWaitMs=" +
-                        lockWaitStopwatch.ElapsedMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                        lockWaitStopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) +
                         " command=" + SanitizeTraceCommand(command),
                         null);
                 }
@@ -115,12 +116,12 @@ namespace ClientService
 
             // A wait of 250 ms or more that still got the lock is only traced as slow; the send
             // goes ahead normally.
-            if (!isMouseMoveCommand && lockWaitStopwatch.ElapsedMilliseconds >= 250)
+            if (!isMouseMoveCommand && lockWaitStopwatch.ElapsedMilliseconds >= SlowSessionHelperPipeStageTraceMs)
             {
                 TraceSessionHelperLifecycle(
                     "SendSessionHelperCommandSerializedAsync",
                     "helper pipe send lock wait was slow | lockWaitMs=" +
-                    lockWaitStopwatch.ElapsedMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                    lockWaitStopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) +
                     " | command=" + SanitizeTraceCommand(command) +
                     " | proofBoundary=service-helper-pipe-send-lock-wait-observed");
             }
@@ -146,12 +147,12 @@ namespace ClientService
                         EnsureSessionHelperRunning();
                         ensureStopwatch.Stop();
 
-                        if (!isMouseMoveCommand && ensureStopwatch.ElapsedMilliseconds >= 250)
+                        if (!isMouseMoveCommand && ensureStopwatch.ElapsedMilliseconds >= SlowSessionHelperPipeStageTraceMs)
                         {
                             TraceSessionHelperLifecycle(
                                 "SendSessionHelperCommandSerializedAsync",
                                 "EnsureSessionHelperRunning was slow while holding the helper pipe send lock | ensureHelperMs=" +
-                                ensureStopwatch.ElapsedMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                                ensureStopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) +
                                 " | command=" + SanitizeTraceCommand(command) +
                                 " | proofBoundary=service-helper-pipe-ensure-helper-stage-observed");
                         }
@@ -165,16 +166,16 @@ namespace ClientService
                                 "helper pipe send attempt | attempt=" + (attempt + 1).ToString() +
                                 " | attempts=" + normalizedAttempts.ToString() +
                                 " | connectTimeoutMs=" + connectTimeoutMs.ToString() +
-                                " | writeTimeoutMs=" + DefaultNamedPipeWriteTimeoutMs.ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                                " | lockWaitMs=" + lockWaitStopwatch.ElapsedMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture) +
-                                " | ensureHelperMs=" + ensureStopwatch.ElapsedMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                                " | writeTimeoutMs=" + DefaultNamedPipeWriteTimeoutMs.ToString(CultureInfo.InvariantCulture) +
+                                " | lockWaitMs=" + lockWaitStopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) +
+                                " | ensureHelperMs=" + ensureStopwatch.ElapsedMilliseconds.ToString(CultureInfo.InvariantCulture) +
                                 " | command=" + SanitizeTraceCommand(command));
                         }
 
                         // Each attempt opens a fresh connection to the RemoteViewer.Helper pipe;
                         // holding the lock here keeps this path to one such connection at a time.
                         await SendRawNamedPipeCommandAsync(
-                            "RemoteViewer.Helper",
+                            SessionHelperPipeName,
                             command,
                             ct,
                             connectTimeoutMs).ConfigureAwait(false);
@@ -380,7 +381,7 @@ namespace ClientService
                 "LockApp");
 
             uint firstLoggedInSessionId = UInt32.MaxValue;
-            uint firstLockedSessionId = UInt32.MaxValue;
+            uint firstActiveSessionId = UInt32.MaxValue;
             uint firstLoggedInConnectedSessionId = UInt32.MaxValue;
             uint firstConnectedSessionId = UInt32.MaxValue;
             IntPtr sessionInfoPtr = IntPtr.Zero;
@@ -409,15 +410,15 @@ namespace ClientService
                         if (candidateSessionId == 0 || candidateSessionId == uint.MaxValue)
                             continue;
 
-                        bool hasLoggedInUser = HasLoggedInUserSession((int)sessionInfo.SessionID);
+                        bool hasLoggedInUser = HasLoggedInUserSession(sessionInfo.SessionID);
 
                         if (sessionInfo.State == WTS_CONNECTSTATE_CLASS.WTSActive)
                         {
                             // Holds the first active session seen, with or without a user, and is
                             // replaced by the console session if that appears later. Example:
                             // active sessions 3 then 1 with console 1 end at 1.
-                            if (firstLockedSessionId == UInt32.MaxValue || candidateSessionId == activeConsoleSessionId)
-                                firstLockedSessionId = candidateSessionId;
+                            if (firstActiveSessionId == UInt32.MaxValue || candidateSessionId == activeConsoleSessionId)
+                                firstActiveSessionId = candidateSessionId;
 
                             if (hasLoggedInUser)
                             {
@@ -461,8 +462,8 @@ namespace ClientService
             if (firstLoggedInSessionId != UInt32.MaxValue)
                 return firstLoggedInSessionId;
 
-            if (firstLockedSessionId != UInt32.MaxValue)
-                return firstLockedSessionId;
+            if (firstActiveSessionId != UInt32.MaxValue)
+                return firstActiveSessionId;
 
             if (winlogonSessionId != UInt32.MaxValue)
                 return winlogonSessionId;

@@ -173,7 +173,7 @@ namespace ClientService
         /// Maps a desktop name, with or without its window station, to the names the host rules
         /// compare: Default, Winlogon, LockApp; anything else comes back trimmed.
         /// </summary>
-        private static class SessionHelperCoordinator
+        private static class DesktopNames
         {
             public static string NormalizeDesktop(string desktop)
             {
@@ -209,7 +209,7 @@ namespace ClientService
         /// True when the service's own state shows a signed-in, unlocked session, so no
         /// precautionary Helper window is needed.
         /// </summary>
-        private bool isUserAuthenticationStateFileReadable()
+        private bool IsLoggedInAndUnlocked()
         {
             lock (_stateSync)
             {
@@ -217,7 +217,7 @@ namespace ClientService
             }
         }
 
-        private string GetPersistedHelperDesktop()
+        private string GetLastReportedHelperDesktop()
         {
             lock (_stateSync)
             {
@@ -344,7 +344,7 @@ namespace ClientService
                 if (!string.IsNullOrWhiteSpace(_helperDesktop) &&
                     DateTime.UtcNow - _lastHelperStateUtc <= TimeSpan.FromSeconds(10))
                 {
-                    return SessionHelperCoordinator.NormalizeDesktop(_helperDesktop);
+                    return DesktopNames.NormalizeDesktop(_helperDesktop);
                 }
             }
 
@@ -433,7 +433,7 @@ namespace ClientService
                     _currentWindowsState = state;
                     _currentDesktop = desktop;
                     _currentSessionUser = sessionUser;
-                    _currentConsoleSessionId = sessionId;
+                    _currentInteractiveSessionId = sessionId;
 
                     wantHelper = ShouldUseSessionHelperForScreensCore(state, desktop, DateTime.UtcNow);
                     wantHelperChanged = wantHelper != _lastRefreshWantedHelper;

@@ -214,8 +214,8 @@ namespace ClientService
 
             // Each loop gets _cts.Token both as its argument and as the Task.Run token. OnStop
             // later waits on these Task fields, with names matched by position.
-            _namedPipe = Task.Run(() => PipeListenerLoopAsync(_cts.Token), _cts.Token);
-            _screenNamedPipe = Task.Run(() => ScreenPipeListenerLoopAsync(_cts.Token), _cts.Token);
+            _appPipeListenerTask = Task.Run(() => PipeListenerLoopAsync(_cts.Token), _cts.Token);
+            _screenPipeListenerTask = Task.Run(() => ScreenPipeListenerLoopAsync(_cts.Token), _cts.Token);
             _appLifecycle = Task.Run(() => HandleAppLifeCycle(_cts.Token), _cts.Token);
             _stateMonitor = Task.Run(() => StateMonitorLoopAsync(_cts.Token), _cts.Token);
             _wakeConfigurationMonitor = Task.Run(() => WakeConfigurationMonitorLoopAsync(_cts.Token), _cts.Token);
@@ -432,9 +432,9 @@ namespace ClientService
         /// disposed here. If the process list cannot be read, the result is empty, the same as when
         /// no app is running.
         /// </summary>
-        private static System.Collections.Generic.List<Process> GetRemoteViewerAppProcessesForServiceStop()
+        private static List<Process> GetRemoteViewerAppProcessesForServiceStop()
         {
-            var list = new System.Collections.Generic.List<Process>();
+            var appProcesses = new List<Process>();
 
             Process[] processes;
             try
@@ -443,7 +443,7 @@ namespace ClientService
             }
             catch
             {
-                return list;
+                return appProcesses;
             }
 
             int currentProcessId = 0;
@@ -479,7 +479,7 @@ namespace ClientService
 
                 if (keep)
                 {
-                    list.Add(process);
+                    appProcesses.Add(process);
                 }
                 else
                 {
@@ -487,7 +487,7 @@ namespace ClientService
                 }
             }
 
-            return list;
+            return appProcesses;
         }
 
         /// <summary>
@@ -667,7 +667,7 @@ namespace ClientService
         {
             try
             {
-                var activeTasks = new System.Collections.Generic.List<Task>();
+                var activeTasks = new List<Task>();
                 if (tasks != null)
                 {
                     foreach (var task in tasks)
@@ -852,7 +852,7 @@ namespace ClientService
             // The five loops share one 3 s wait. The names array lists them in the same order as
             // the tasks.
             WaitForBackgroundTasksToStopInParallelForServiceStop(
-                new Task[] { _namedPipe, _screenNamedPipe, _appLifecycle, _stateMonitor, _wakeConfigurationMonitor },
+                new Task[] { _appPipeListenerTask, _screenPipeListenerTask, _appLifecycle, _stateMonitor, _wakeConfigurationMonitor },
                 new[] { "app-named-pipe", "screen-named-pipe", "app-lifecycle", "state-monitor", "wake-configuration-monitor" },
                 TimeSpan.FromSeconds(3));
 
@@ -863,7 +863,7 @@ namespace ClientService
             bool lifecycleLockTaken = false;
             try
             {
-                // lockTaken becomes true only if the monitor was entered within 3 s. It decides
+                // lifecycleLockTaken becomes true only if the monitor was entered within 3 s. It decides
                 // both which branch runs below and whether Monitor.Exit runs.
                 Monitor.TryEnter(_sessionHelperLifecycleSync, TimeSpan.FromSeconds(3), ref lifecycleLockTaken);
             }
@@ -998,7 +998,7 @@ namespace ClientService
             {
                 try
                 {
-                    _namedPipe?.Dispose();
+                    _appPipeListenerTask?.Dispose();
                 }
                 catch
                 {
@@ -1078,7 +1078,7 @@ namespace ClientService
                 await SendOnceWithErrorHandlingAsync(command, ct, connectTimeoutMs).ConfigureAwait(false);
             }
 
-            public async Task SendWithRetryAsync(string command, CancellationToken ct, int attempts = 20, int delayMs = 250, int connectTimeoutMs = 3000, int maxTotalMs = 2500)
+            public async Task SendWithRetryAsync(string command, CancellationToken ct, int attempts = 20, int delayMs = 250, int connectTimeoutMs = 3000, int maxTotalMs = SessionHelperStartupGraceMs)
             {
                 if (IsScreenMouseMoveCommand(command))
                 {
@@ -1268,19 +1268,10 @@ namespace ClientService
                 {
                     // Expected.
                 }
-                catch (System.TimeoutException)
-                {
-                    // Timeouts of both kinds and any other exception are reported through
-                    // _onFailure and not rethrown, while a cancellation during the send is
-                    // ignored.
-                    _onFailure();
-                }
-                catch (System.ServiceProcess.TimeoutException)
-                {
-                    _onFailure();
-                }
                 catch (Exception)
                 {
+                    // Timeouts and any other exception are reported through _onFailure and not
+                    // rethrown, while a cancellation during the send is ignored.
                     _onFailure();
                 }
                 finally

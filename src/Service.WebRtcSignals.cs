@@ -21,19 +21,19 @@ namespace ClientService
 {
     public partial class Service : ServiceBase
     {
-        public Task RouteWebRtcSignalAsync(string techId, string[] realParams, CancellationToken ct)
+        public Task RouteWebRtcSignalAsync(string techId, string[] signalFields, CancellationToken ct)
         {
             // The subcommand is read before queueing so the lane can be chosen at once. A
             // one-element array or a null element gives an empty string, which matches no fast
             // lane and is later dropped inside the queue.
-            string subCommandForFastRoute = realParams.Length > 1 ? realParams[1] ?? string.Empty : string.Empty;
+            string subCommandForFastRoute = signalFields.Length > 1 ? signalFields[1] ?? string.Empty : string.Empty;
 
             // Highest-priority WebRTC signals must not wait behind queued screen routing work.
             if (IsTimeCriticalWebRtcSignal(subCommandForFastRoute))
             {
                 // The task is returned directly, so none of the checks below apply to this lane:
                 // empty techId, inactive viewer and Close suppression.
-                return RouteTimeCriticalWebRtcSignalAsync(techId, realParams, ct);
+                return RouteTimeCriticalWebRtcSignalAsync(techId, signalFields, ct);
             }
 
             // Fast-path ReceiverCapabilities only to a viewer that is already pinned to
@@ -56,8 +56,8 @@ namespace ClientService
                     // The payload is joined the same way as in the ordered lane, so the cached
                     // value matches what a later replay sends. Any exception from caching is
                     // swallowed, so a cache failure never blocks the forward below.
-                    string earlyReceiverPayload = realParams.Length > 2
-                        ? string.Join("\u001F", realParams.Skip(2))
+                    string earlyReceiverPayload = signalFields.Length > 2
+                        ? string.Join("\u001F", signalFields.Skip(2))
                         : string.Empty;
                     if (!string.IsNullOrWhiteSpace(earlyReceiverPayload))
                     {
@@ -68,8 +68,8 @@ namespace ClientService
                 {
                 }
 
-                string fastReceiverPayload = realParams.Length > 2
-                    ? string.Join("\u001F", realParams.Skip(2))
+                string fastReceiverPayload = signalFields.Length > 2
+                    ? string.Join("\u001F", signalFields.Skip(2))
                     : string.Empty;
                 string fastCommand =
                     "WebRTC" + '\u001F' +
@@ -94,8 +94,8 @@ namespace ClientService
                 // signal still gets queued.
                 try
                 {
-                    string earlyReceiverPayload = realParams.Length > 2
-                        ? string.Join("\u001F", realParams.Skip(2))
+                    string earlyReceiverPayload = signalFields.Length > 2
+                        ? string.Join("\u001F", signalFields.Skip(2))
                         : string.Empty;
                     if (!string.IsNullOrWhiteSpace(earlyReceiverPayload))
                     {
@@ -110,7 +110,7 @@ namespace ClientService
 
             // From here on everything runs inside the ordered queue, after any earlier queued
             // StartScreens. The subcommand and payload are derived again from the captured
-            // realParams.
+            // signalFields.
             return EnqueueOrderedScreenRouteAsync(async () =>
             {
                 // An empty techId is rejected only here, so such a signal still waits its turn in
@@ -121,13 +121,13 @@ namespace ClientService
                     return;
                 }
 
-                string subCommand = realParams.Length > 1 ? realParams[1] ?? string.Empty : string.Empty;
-                string payload = realParams.Length > 2
-                    ? string.Join("\u001F", realParams.Skip(2))
+                string subCommand = signalFields.Length > 1 ? signalFields[1] ?? string.Empty : string.Empty;
+                string payload = signalFields.Length > 2
+                    ? string.Join("\u001F", signalFields.Skip(2))
                     : string.Empty;
 
                 // A whitespace-only subcommand is logged and dropped. This is also where a short
-                // or null realParams ends up.
+                // or null signalFields ends up.
                 if (string.IsNullOrWhiteSpace(subCommand))
                 {
                     TraceScreenRoute("RouteWebRtcSignalAsync", "ignored empty subCommand | techId=" + techId);
@@ -167,10 +167,9 @@ namespace ClientService
                     RememberWebRtcReceiverCapabilities(techId, subCommand, payload);
                 }
 
-                bool knownActiveViewerEarly;
                 // With no pinned host, only Close and negotiation signals are handled specially.
                 // Any other subcommand falls through to the dynamic fallback route.
-                if (!TryGetActiveScreenViewerHost(techId, out knownActiveViewerEarly))
+                if (!TryGetActiveScreenViewerHost(techId, out _))
                 {
                     if (isCloseCommand)
                     {
@@ -272,7 +271,7 @@ namespace ClientService
                         // and neither desktop counts as secure.
                         if (suppressCurrentState == WindowsSessionState.Locked ||
                             suppressCurrentState == WindowsSessionState.LoginWindow ||
-                            suppressCurrentState == default(WindowsSessionState) ||
+                            suppressCurrentState == WindowsSessionState.None ||
                             suppressCurrentState == WindowsSessionState.Unknown ||
                             suppressExplicitLock ||
                             suppressForceHelperActive ||
@@ -364,7 +363,7 @@ namespace ClientService
 
                     if (suppressCurrentState == WindowsSessionState.Locked ||
                         suppressCurrentState == WindowsSessionState.LoginWindow ||
-                        suppressCurrentState == default(WindowsSessionState) ||
+                        suppressCurrentState == WindowsSessionState.None ||
                         suppressCurrentState == WindowsSessionState.Unknown ||
                         suppressExplicitLock ||
                         suppressForceHelperActive ||
@@ -522,8 +521,8 @@ namespace ClientService
                 // alreadyStartedOnArrival needs a live pin and also a recorded start on that same
                 // host for the current desktop. A start recorded on another desktop does not
                 // count.
-                bool existingPinnedHostIsAlive = TryGetActiveScreenViewerHost(techId, out pinnedStartUseHelperAtArrival);
-                bool alreadyStartedOnArrival = existingPinnedHostIsAlive &&
+                bool hasPinnedHost = TryGetActiveScreenViewerHost(techId, out pinnedStartUseHelperAtArrival);
+                bool alreadyStartedOnArrival = hasPinnedHost &&
                     IsActiveScreenViewerAlreadyStartedForHostAndDesktop(techId, pinnedStartUseHelperAtArrival, desktopAtStart, out pinnedStartUtcAtArrival, out pinnedStartDesktopAtArrival);
                 // Example: pinned host App, App disconnected, last seen 7 s ago gives true; 12 s
                 // ago gives false; MinValue gives false. A Helper pin alone makes it true.
@@ -566,8 +565,8 @@ namespace ClientService
                     " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() +
                     " | proofBoundary=service-route-startscreens-preserve-existing-viewers-for-multi-tech");
 
-                DateTime pinnedStartUtc;
-                string pinnedStartDesktop;
+                DateTime lastStartedUtc;
+                string lastStartedDesktop;
                 // This check uses the chosen host rather than the pinned one. A hit returns before
                 // the replay, so a sender that is already running is not fed the cached
                 // capabilities again.
@@ -575,11 +574,11 @@ namespace ClientService
                     techId,
                     useHelper,
                     desktopAtStart,
-                    out pinnedStartUtc,
-                    out pinnedStartDesktop);
-                double msSincePinnedStart = pinnedStartUtc == DateTime.MinValue
+                    out lastStartedUtc,
+                    out lastStartedDesktop);
+                double msSinceLastStart = lastStartedUtc == DateTime.MinValue
                     ? -1
-                    : (DateTime.UtcNow - pinnedStartUtc).TotalMilliseconds;
+                    : (DateTime.UtcNow - lastStartedUtc).TotalMilliseconds;
 
                 if (alreadyStartedForHostAndDesktop)
                 {
@@ -590,9 +589,9 @@ namespace ClientService
                         " | requestedScreenHost=" + (requestedUseHelper ? "Helper" : "App") +
                         " | screenHost=" + (useHelper ? "Helper" : "App") +
                         " | desktop=" + desktopAtStart +
-                        " | lastStartedDesktop=" + pinnedStartDesktop +
-                        " | lastStartedUtc=" + pinnedStartUtc.ToString("O", CultureInfo.InvariantCulture) +
-                        " | msSinceLastStart=" + msSincePinnedStart.ToString("0.000", CultureInfo.InvariantCulture) +
+                        " | lastStartedDesktop=" + lastStartedDesktop +
+                        " | lastStartedUtc=" + lastStartedUtc.ToString("O", CultureInfo.InvariantCulture) +
+                        " | msSinceLastStart=" + msSinceLastStart.ToString("0.000", CultureInfo.InvariantCulture) +
                         " | appConnectedAtStart=" + appConnectedAtStart.ToString() +
                         " | activeViewers=" + BuildActiveScreenViewerTraceSnapshot() +
                         " | cache=" + BuildReceiverCapabilitiesCacheTrace(techId) +
@@ -632,16 +631,14 @@ namespace ClientService
                         " | appConnectedAtStart=false" +
                         " | helperFallbackForDisconnectedApp=true" +
                         " | forceHelperForContinuousLockPinUnlockSession=" + forceHelperForContinuousLockPinUnlockSession.ToString() +
-                        " | reason=V13-proved-RouteStartScreensAsync-waited-6s-on-App-StartScreens-while-appConnected-false" +
                         " | proofBoundary=service-route-startscreens-app-disconnected-helper-fallback");
                 }
 
-                bool knownActiveViewerHost = pinnedStartUseHelperAtArrival;
                 // If the pinned host differs from the chosen one, the old host gets
                 // StopScreensForHostSwitch and there is a 150 ms pause before the new host is
                 // registered and started. If ct is cancelled during the delay, the queued action
                 // throws and no registration happens.
-                if (existingPinnedHostIsAlive && knownActiveViewerHost != useHelper)
+                if (hasPinnedHost && pinnedStartUseHelperAtArrival != useHelper)
                 {
                     string stopCommand = "Screens\u001F" + techId + "\u001FStopScreensForHostSwitch";
 
@@ -649,13 +646,13 @@ namespace ClientService
                         "RouteStartScreensAsync",
                         "stopping the previous screen host before starting the replacement host so two independent H264 encoders can never share one native UDP session" +
                         " | techId=" + techId +
-                        " | oldScreenHost=" + (knownActiveViewerHost ? "Helper" : "App") +
+                        " | oldScreenHost=" + (pinnedStartUseHelperAtArrival ? "Helper" : "App") +
                         " | newScreenHost=" + (useHelper ? "Helper" : "App") +
                         " | desktop=" + desktopAtStart +
                         " | singleVideoOwner=true" +
                         " | proofBoundary=service-startscreens-stop-old-host-before-new-host");
 
-                    await SendPipeCommandToScreenHostAsync(stopCommand, knownActiveViewerHost, ct, true).ConfigureAwait(false);
+                    await SendPipeCommandToScreenHostAsync(stopCommand, pinnedStartUseHelperAtArrival, ct, true).ConfigureAwait(false);
                     await Task.Delay(150, ct).ConfigureAwait(false);
                 }
 

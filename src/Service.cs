@@ -60,7 +60,7 @@ namespace ClientService
         private string _currentDesktop = string.Empty;
         private string _helperDesktop = string.Empty;
         private string _currentSessionUser = string.Empty;
-        private uint _currentConsoleSessionId = uint.MaxValue;
+        private uint _currentInteractiveSessionId = uint.MaxValue;
         private uint _lastExplicitConsoleLockSessionId = uint.MaxValue;
         private uint _lastAuthenticatedDesktopSessionId = uint.MaxValue;
         private bool _lastExplicitConsoleLockState;
@@ -117,8 +117,8 @@ namespace ClientService
         private static bool _portalFetchInFlight;
         private static List<DeviceListRow> _lastNonEmptyDeviceRows;
 
-        private Task _namedPipe;
-        private Task _screenNamedPipe;
+        private Task _appPipeListenerTask;
+        private Task _screenPipeListenerTask;
         private Task _appLifecycle;
         private Task _stateMonitor;
         private Task _wakeConfigurationMonitor;
