@@ -793,15 +793,4 @@ namespace ClientService
         internal string Description = String.Empty;
         internal string PowerCfgDeviceName = String.Empty;
     }
-
-    /// <summary>
-    /// Entry point for the service control manager and mono-service.
-    /// </summary>
-    internal static class Program
-    {
-        static void Main()
-        {
-            System.ServiceProcess.ServiceBase.Run(new Service());
-        }
-    }
 }
