@@ -9,26 +9,17 @@
  * session per technician. Storing or clearing sessions takes that lock and then disposes any
  * evicted sessions after releasing it.
  */
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
-using System.Collections.Concurrent;
-using System.Text; 
+using System.Text;
 using System.Linq;
-using System.Net.Http;
 using System.Net.Sockets;
-using System.Net.NetworkInformation;  
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
-using System.Runtime.InteropServices;
 using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
 using System.Threading.Tasks;
-using System.ServiceProcess; 
 using System.Web.Script.Serialization;
-using RemoteViewerService;
 
 namespace ClientService
 {

@@ -10,24 +10,13 @@
  * uses.
  */
 using System;
-using System.Collections.Concurrent;
-using System.Diagnostics.Eventing.Reader;
-using System.IO.Compression;
 using System.IO.Pipes;
 using System.Linq;
-using System.Management;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Security.AccessControl;
 using System.Security.Principal;
-using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Globalization;
-using System.Net.Http;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
 
 namespace ClientService
 {

@@ -8,19 +8,12 @@
  * _stateSync. Remote input goes through a single-consumer queue that one pump task drains in
  * order. Logging and tracing failures are swallowed so they never break the control paths.
  */
-using Microsoft.Win32.SafeHandles;
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
-using System.IO.Pipes;
-using System.Management;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security;
-using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;

@@ -10,21 +10,11 @@
  */
 using System;
 using System.Globalization;
-using System.IO.Pipes;
 using System.Linq;
-using System.Management;
-using System.Net.NetworkInformation;
-using System.Net.Security;
-using System.Net.Sockets;
-using System.Net.Http;
-using System.Runtime.InteropServices;
-using System.Security;
-using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace ClientService
 {

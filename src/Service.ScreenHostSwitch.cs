@@ -10,19 +10,10 @@
  * cached ReceiverCapabilities are replayed; only after that is the old host stopped.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Globalization;
-using System.IO.Pipes;
-using System.Management;
-using System.Net.Http;
-using System.Net.NetworkInformation;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.ServiceProcess;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 using System.Linq;
 
 namespace ClientService

@@ -7,20 +7,12 @@
  * swallowed, but cancellation always reaches the caller.
  */
 using System;
-using System.Collections.Concurrent;
 using System.IO;
 using System.IO.Pipes;
-using System.Linq;
-using System.Management;
-using System.Net.Http;
-using System.Net.Sockets;
-using System.Runtime.InteropServices;
-using System.Security.Principal;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
 
 namespace ClientService
 {

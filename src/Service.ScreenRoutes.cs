@@ -10,7 +10,6 @@
  * cached per file.
  */
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
@@ -23,11 +22,6 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
-using System.Management;
-using System.Net.Http;
-using System.Net.Http.Headers;
 
 namespace ClientService
 {

@@ -9,16 +9,12 @@
  * and the last ReceiverCapabilities payload live in dictionaries guarded by _stateSync, so every
  * read and write of them takes that lock.
  */
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.Linq;
-using System.Management;
-using System.Net.Http;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
 using System.ServiceProcess;
 using System.Text;
 using System.Threading;
