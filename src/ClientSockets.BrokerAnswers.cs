@@ -24,9 +24,9 @@ namespace ClientService
         /// </summary>
         private void HandleSupportCode(string payload, CancellationToken ct)
         {
-            string[] f = (payload ?? string.Empty).Split('\u001F');
-            string code = f.Length > 0 ? f[0].Trim() : string.Empty;
-            DateTime expiresUtc = f.Length > 1 ? ParseBrokerUtc(f[1]) : DateTime.MinValue;
+            string[] fields = (payload ?? string.Empty).Split('\u001F');
+            string code = fields.Length > 0 ? fields[0].Trim() : string.Empty;
+            DateTime expiresUtc = fields.Length > 1 ? ParseBrokerUtc(fields[1]) : DateTime.MinValue;
             if (string.IsNullOrWhiteSpace(code) || expiresUtc <= DateTime.UtcNow)
             {
                 throw new InvalidDataException("SupportCode is missing the code or a future expiry.");
@@ -161,19 +161,19 @@ namespace ClientService
         /// </summary>
         private async Task HandleWakeOnLanRelayAsync(string payload, CancellationToken ct)
         {
-            string[] f = (payload ?? string.Empty).Split('\u001F');
-            string requestId = f.Length > 0 ? f[0].Trim() : string.Empty;
+            string[] fields = (payload ?? string.Empty).Split('\u001F');
+            string requestId = fields.Length > 0 ? fields[0].Trim() : string.Empty;
             try
             {
                 Tuple<bool, string> result;
                 int prefixLength;
-                if (f.Length < 7 || !int.TryParse(f[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out prefixLength))
+                if (fields.Length < 7 || !int.TryParse(fields[4], NumberStyles.Integer, CultureInfo.InvariantCulture, out prefixLength))
                 {
                     result = Tuple.Create(false, "The wake-on-LAN relay request is incomplete.");
                 }
                 else
                 {
-                    result = await TrySendWakeOnLanPacketAsync(f[1], f[2], f[3], prefixLength, f[5], f[6]).ConfigureAwait(false);
+                    result = await TrySendWakeOnLanPacketAsync(fields[1], fields[2], fields[3], prefixLength, fields[5], fields[6]).ConfigureAwait(false);
                 }
 
                 AppendBrokerRegistrationLog("ClientSockets.HandleWakeOnLanRelayAsync", "WOL relay handled | requestId=" + SafeLogText(requestId, 160) + " | success=" + result.Item1 + " | message=" + SafeLogText(result.Item2, 240));

@@ -1,19 +1,37 @@
-namespace ClientService {
-    using System;
-    
-    
-    public sealed partial class ClientSockets : System.IDisposable {
+/*
+ * The device's requests to the broker and what they need: DeviceHello and DeviceDataRegister,
+ * the company device list, presence subscription and wake-on-LAN status requests, the cached
+ * answers, and sending a wake-on-LAN packet for a relay request. Also the upload file steps and
+ * CloseSockets.
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
 
-        private static string TryGetGatewayMacAddress(System.Net.IPAddress gateway) {
+namespace ClientService {
+    public sealed partial class ClientSockets : IDisposable {
+
+        private static string TryGetGatewayMacAddress(IPAddress gateway) {
             try {
                 byte[] macAddress = new byte[6];
                 int length = macAddress.Length;
-                uint destIp = System.BitConverter.ToUInt32(gateway.GetAddressBytes(), 0);
-                if (ClientSockets.SendARP(destIp, 0u, macAddress, ref length) != 0 || length != 6) {
+                uint destIp = BitConverter.ToUInt32(gateway.GetAddressBytes(), 0);
+                if (SendARP(destIp, 0u, macAddress, ref length) != 0 || length != 6) {
                     return string.Empty;
                 }
 
-                return System.BitConverter.ToString(macAddress, 0, length).Replace("-", string.Empty);
+                return BitConverter.ToString(macAddress, 0, length).Replace("-", string.Empty);
             } catch {
                 return string.Empty;
             }
@@ -24,7 +42,7 @@ namespace ClientService {
                 return string.Empty;
             }
 
-            string cleaned = new string(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(value, System.Uri.IsHexDigit), char.ToUpperInvariant)));
+            string cleaned = new string(value.Where(Uri.IsHexDigit).Select(char.ToUpperInvariant).ToArray());
             if (cleaned.Length != 12) {
                 return string.Empty;
             }
@@ -38,7 +56,7 @@ namespace ClientService {
                 return false;
             }
 
-            System.Collections.Generic.IEnumerable<string> virtualPrefixes = new string[] {
+            IEnumerable<string> virtualPrefixes = new string[] {
                     "00155D",
                     "000569",
                     "000C29",
@@ -46,12 +64,12 @@ namespace ClientService {
                     "005056",
                     "080027",
                     "001C42"};
-            return System.Linq.Enumerable.Any(virtualPrefixes, (string prefix) => {
-                return mac.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase);
+            return virtualPrefixes.Any(prefix => {
+                return mac.StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
             });
         }
 
-        private static async System.Threading.Tasks.Task<System.Tuple<bool, string>> TrySendWakeOnLanPacketAsync(
+        private static async Task<Tuple<bool, string>> TrySendWakeOnLanPacketAsync(
             string macAddress,
             string broadcastAddress,
             string networkAddress,
@@ -60,126 +78,126 @@ namespace ClientService {
             string expectedGatewayMac) {
             string normalizedMac = NormalizeWakeMac(macAddress);
             if (normalizedMac.Length != 12) {
-                return System.Tuple.Create(false, "The target MAC address is invalid.");
+                return Tuple.Create(false, "The target MAC address is invalid.");
             }
 
-            System.Net.IPAddress broadcast;
-            if (!System.Net.IPAddress.TryParse((broadcastAddress ?? string.Empty).Trim(), out broadcast) ||
-                broadcast.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) {
-                return System.Tuple.Create(false, "The target broadcast address is invalid.");
+            IPAddress broadcast;
+            if (!IPAddress.TryParse((broadcastAddress ?? string.Empty).Trim(), out broadcast) ||
+                broadcast.AddressFamily != AddressFamily.InterNetwork) {
+                return Tuple.Create(false, "The target broadcast address is invalid.");
             }
 
-            System.Net.IPAddress network;
-            if (!System.Net.IPAddress.TryParse((networkAddress ?? string.Empty).Trim(), out network) ||
-                network.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) {
-                return System.Tuple.Create(false, "The target network address is invalid.");
+            IPAddress network;
+            if (!IPAddress.TryParse((networkAddress ?? string.Empty).Trim(), out network) ||
+                network.AddressFamily != AddressFamily.InterNetwork) {
+                return Tuple.Create(false, "The target network address is invalid.");
             }
 
             if (prefixLength < 1 || prefixLength > 30) {
-                return System.Tuple.Create(false, "The target network prefix is invalid.");
+                return Tuple.Create(false, "The target network prefix is invalid.");
             }
 
             string normalizedGatewayIpv4 = string.Empty;
-            System.Net.IPAddress gateway;
-            if (System.Net.IPAddress.TryParse((expectedGatewayIpv4 ?? string.Empty).Trim(), out gateway) &&
-                gateway.AddressFamily == System.Net.Sockets.AddressFamily.InterNetwork) {
+            IPAddress gateway;
+            if (IPAddress.TryParse((expectedGatewayIpv4 ?? string.Empty).Trim(), out gateway) &&
+                gateway.AddressFamily == AddressFamily.InterNetwork) {
                 normalizedGatewayIpv4 = gateway.ToString();
             }
 
             string normalizedGatewayMac = NormalizeWakeMac(expectedGatewayMac);
 
-            System.Collections.Generic.List<ClientSockets.WakeOnLanInterfaceDto> candidates = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(ClientSockets.GetWakeOnLanInterfaces(),
-                (ClientSockets.WakeOnLanInterfaceDto item) => {
+            List<WakeOnLanInterfaceDto> candidates = GetWakeOnLanInterfaces().Where(
+                item => {
                     return item != null &&
                            item.RelayEligible &&
                            item.PrefixLength == prefixLength &&
-                           string.Equals(item.NetworkAddress, network.ToString(), System.StringComparison.OrdinalIgnoreCase) &&
-                           string.Equals(item.BroadcastAddress, broadcast.ToString(), System.StringComparison.OrdinalIgnoreCase);
-                }));
+                           string.Equals(item.NetworkAddress, network.ToString(), StringComparison.OrdinalIgnoreCase) &&
+                           string.Equals(item.BroadcastAddress, broadcast.ToString(), StringComparison.OrdinalIgnoreCase);
+                }).ToList();
             if (candidates.Count == 0) {
-                return System.Tuple.Create(false, "The relay is no longer on the target network segment.");
+                return Tuple.Create(false, "The relay is no longer on the target network segment.");
             }
 
-            ClientSockets.WakeOnLanInterfaceDto selected = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.ThenByDescending(System.Linq.Enumerable.OrderByDescending(candidates,
-                (ClientSockets.WakeOnLanInterfaceDto item) => {
+            WakeOnLanInterfaceDto selected = candidates.OrderByDescending(
+                item => {
                     return normalizedGatewayMac.Length == 12 &&
-                           string.Equals(NormalizeWakeMac(item.GatewayMac), normalizedGatewayMac, System.StringComparison.OrdinalIgnoreCase);
-                }), (ClientSockets.WakeOnLanInterfaceDto item) => {
+                           string.Equals(NormalizeWakeMac(item.GatewayMac), normalizedGatewayMac, StringComparison.OrdinalIgnoreCase);
+                }).ThenByDescending(item => {
                     return !string.IsNullOrWhiteSpace(normalizedGatewayIpv4) &&
-                           string.Equals((item.GatewayIPv4 ?? string.Empty).Trim(), normalizedGatewayIpv4, System.StringComparison.OrdinalIgnoreCase);
-                }));
+                           string.Equals((item.GatewayIPv4 ?? string.Empty).Trim(), normalizedGatewayIpv4, StringComparison.OrdinalIgnoreCase);
+                }).FirstOrDefault();
             if (selected == null) {
-                return System.Tuple.Create(false, "The relay network interface is no longer available.");
+                return Tuple.Create(false, "The relay network interface is no longer available.");
             }
 
-            byte[] macBytes = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Select(System.Linq.Enumerable.Range(0, 6),
-                (int i) => {
-                    return System.Convert.ToByte(normalizedMac.Substring(i * 2, 2), 16);
-                }));
+            byte[] macBytes = Enumerable.Range(0, 6).Select(
+                i => {
+                    return Convert.ToByte(normalizedMac.Substring(i * 2, 2), 16);
+                }).ToArray();
             byte[] packet = new byte[6 + (16 * 6)];
             for (int i = 0; i < 6; i++) {
                 packet[i] = 255;
             }
 
             for (int offset = 6; offset < packet.Length; offset += 6) {
-                System.Buffer.BlockCopy(macBytes, 0, packet, offset, 6);
+                Buffer.BlockCopy(macBytes, 0, packet, offset, 6);
             }
 
-            System.Net.IPAddress localAddress;
-            if (!System.Net.IPAddress.TryParse(selected.IPv4, out localAddress) ||
-                localAddress.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) {
-                return System.Tuple.Create(false, "The relay network interface is no longer available.");
+            IPAddress localAddress;
+            if (!IPAddress.TryParse(selected.IPv4, out localAddress) ||
+                localAddress.AddressFamily != AddressFamily.InterNetwork) {
+                return Tuple.Create(false, "The relay network interface is no longer available.");
             }
 
             try {
-                using (System.Net.Sockets.UdpClient udp = new System.Net.Sockets.UdpClient(new System.Net.IPEndPoint(localAddress, 0))) {
+                using (UdpClient udp = new UdpClient(new IPEndPoint(localAddress, 0))) {
                     udp.EnableBroadcast = true;
-                    System.Net.IPEndPoint endpoint = new System.Net.IPEndPoint(broadcast, 9);
+                    IPEndPoint endpoint = new IPEndPoint(broadcast, 9);
                     for (int attempt = 0; attempt < 3; attempt++) {
                         await udp.SendAsync(packet, packet.Length, endpoint).ConfigureAwait(false);
                         if (attempt < 2) {
-                            await System.Threading.Tasks.Task.Delay(100).ConfigureAwait(false);
+                            await Task.Delay(100).ConfigureAwait(false);
                         }
                     }
                 }
 
-                return System.Tuple.Create(true, "Magic packet sent.");
-            } catch (System.Exception ex) {
-                return System.Tuple.Create(false, "Failed to send the magic packet: " + ex.Message);
+                return Tuple.Create(true, "Magic packet sent.");
+            } catch (Exception ex) {
+                return Tuple.Create(false, "Failed to send the magic packet: " + ex.Message);
             }
         }
         
         private static string GetInternalIpAddress() {
             try {
                 string fallback = string.Empty;
-                System.Net.NetworkInformation.NetworkInterface[] interfaces = System.Net.NetworkInformation.NetworkInterface.GetAllNetworkInterfaces();
+                NetworkInterface[] interfaces = NetworkInterface.GetAllNetworkInterfaces();
                 for (int i = 0; i < interfaces.Length; i++) {
-                    System.Net.NetworkInformation.NetworkInterface iface = interfaces[i];
+                    NetworkInterface iface = interfaces[i];
                     if (iface == null) {
                         continue;
                     }
-                    if (iface.OperationalStatus != System.Net.NetworkInformation.OperationalStatus.Up) {
+                    if (iface.OperationalStatus != OperationalStatus.Up) {
                         continue;
                     }
-                    if (iface.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback) {
+                    if (iface.NetworkInterfaceType == NetworkInterfaceType.Loopback) {
                         continue;
                     }
-                    if (iface.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Tunnel) {
+                    if (iface.NetworkInterfaceType == NetworkInterfaceType.Tunnel) {
                         continue;
                     }
 
-                    System.Net.NetworkInformation.IPInterfaceProperties props;
+                    IPInterfaceProperties props;
                     try {
                         props = iface.GetIPProperties();
                     } catch {
                         continue;
                     }
 
-                    foreach (System.Net.NetworkInformation.UnicastIPAddressInformation unicast in props.UnicastAddresses) {
+                    foreach (UnicastIPAddressInformation unicast in props.UnicastAddresses) {
                         if (unicast == null || unicast.Address == null) {
                             continue;
                         }
-                        if (unicast.Address.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork) {
+                        if (unicast.Address.AddressFamily != AddressFamily.InterNetwork) {
                             continue;
                         }
 
@@ -187,32 +205,32 @@ namespace ClientService {
                         if (string.IsNullOrWhiteSpace(ip)) {
                             continue;
                         }
-                        if (System.Net.IPAddress.IsLoopback(unicast.Address)) {
+                        if (IPAddress.IsLoopback(unicast.Address)) {
                             continue;
                         }
-                        if (ip.StartsWith("169.254.", System.StringComparison.Ordinal)) {
+                        if (ip.StartsWith("169.254.", StringComparison.Ordinal)) {
                             if (string.IsNullOrWhiteSpace(fallback)) fallback = ip;
                             continue;
                         }
 
-                        if (ip.StartsWith("10.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("192.168.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.16.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.17.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.18.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.19.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.20.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.21.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.22.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.23.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.24.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.25.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.26.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.27.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.28.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.29.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.30.", System.StringComparison.Ordinal) ||
-                            ip.StartsWith("172.31.", System.StringComparison.Ordinal)) {
+                        if (ip.StartsWith("10.", StringComparison.Ordinal) ||
+                            ip.StartsWith("192.168.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.16.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.17.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.18.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.19.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.20.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.21.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.22.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.23.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.24.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.25.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.26.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.27.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.28.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.29.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.30.", StringComparison.Ordinal) ||
+                            ip.StartsWith("172.31.", StringComparison.Ordinal)) {
                             return ip;
                         }
 
@@ -227,12 +245,12 @@ namespace ClientService {
         
         internal static string GetAgentVersion() {
             try {
-                System.Reflection.Assembly assembly = System.Reflection.Assembly.GetExecutingAssembly();
-                System.Reflection.AssemblyMetadataAttribute versionCodeAttribute = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<System.Reflection.AssemblyMetadataAttribute>(assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)),
-                    (System.Reflection.AssemblyMetadataAttribute attribute) => {
-                        return string.Equals(attribute.Key, "RemoteViewerVersionCode", System.StringComparison.OrdinalIgnoreCase);
+                Assembly assembly = Assembly.GetExecutingAssembly();
+                AssemblyMetadataAttribute versionCodeAttribute = assembly.GetCustomAttributes(typeof(AssemblyMetadataAttribute), false).OfType<AssemblyMetadataAttribute>().FirstOrDefault(
+                    attribute => {
+                        return string.Equals(attribute.Key, "RemoteViewerVersionCode", StringComparison.OrdinalIgnoreCase);
                     });
-                System.Reflection.AssemblyInformationalVersionAttribute informationalVersionAttribute = System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.OfType<System.Reflection.AssemblyInformationalVersionAttribute>(assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyInformationalVersionAttribute), false)));
+                AssemblyInformationalVersionAttribute informationalVersionAttribute = assembly.GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false).OfType<AssemblyInformationalVersionAttribute>().FirstOrDefault();
                 string displayVersion = versionCodeAttribute == null ? string.Empty : (versionCodeAttribute.Value ?? string.Empty).Trim();
                 string buildNumber = informationalVersionAttribute == null ? string.Empty : (informationalVersionAttribute.InformationalVersion ?? string.Empty).Trim();
                 if (!string.IsNullOrWhiteSpace(displayVersion)) {
@@ -246,7 +264,7 @@ namespace ClientService {
                 try {
                     string assemblyLocation = assembly.Location;
                     if (!string.IsNullOrWhiteSpace(assemblyLocation)) {
-                        System.Diagnostics.FileVersionInfo fileVersionInfo = System.Diagnostics.FileVersionInfo.GetVersionInfo(assemblyLocation);
+                        FileVersionInfo fileVersionInfo = FileVersionInfo.GetVersionInfo(assemblyLocation);
                         if (!string.IsNullOrWhiteSpace(fileVersionInfo.FileVersion)) {
                             return fileVersionInfo.FileVersion.Trim();
                         }
@@ -254,14 +272,14 @@ namespace ClientService {
                 } catch {
                 }
 
-                System.Version version = assembly.GetName().Version;
+                Version version = assembly.GetName().Version;
                 return version == null ? "0.0.0.0" : version.ToString();
             } catch {
                 return "0.0.0.0";
             }
         }
         
-        private async System.Threading.Tasks.Task SendControlRegisterAsync(System.Threading.CancellationToken ct) {
+        private async Task SendControlRegisterAsync(CancellationToken ct) {
             if (_isRegistering) {
                 AppendBrokerRegistrationLog("ClientSockets.SendControlRegisterAsync", "skipped because _isRegistering already true");
                 return;
@@ -273,10 +291,9 @@ namespace ClientService {
                     "begin | " + DescribeSocketState(false));
                 ProfileReg.UserProfile profile = ProfileReg.ReadUserProfile();
                 ProfileReg.ClientCredentials savedCredentials = ProfileReg.ReadClientCredentials();
-                string companyGuid = ((profile == null) ? null : profile.Company_Guid) ?? string.Empty;
-                companyGuid = companyGuid.Trim();
-                string userName = this._service != null ? this._service.GetBrokerRegistrationUserName() : "Not Logged In";
-                string machineName = System.Environment.MachineName.Trim();
+                string companyGuid = (profile?.Company_Guid ?? string.Empty).Trim();
+                string userName = _service != null ? _service.GetBrokerRegistrationUserName() : "Not Logged In";
+                string machineName = Environment.MachineName.Trim();
                 string publicKey = _deviceIdentity.PublicKey;
                 string savedClientId = (savedCredentials.ClientId ?? string.Empty).Trim();
                 string savedClientPassword = (savedCredentials.Password ?? string.Empty).Trim();
@@ -291,18 +308,18 @@ namespace ClientService {
                 string agentVersion = GetAgentVersion();
                 string wakeOnLanInterfacesJson = GetWakeOnLanInterfacesJson();
                 try {
-                    System.Collections.Generic.List<ClientSockets.WakeOnLanInterfaceDto> wakeDiagnostics =
-                        ClientSockets.JsonDeserialize<System.Collections.Generic.List<ClientSockets.WakeOnLanInterfaceDto>>(
+                    List<WakeOnLanInterfaceDto> wakeDiagnostics =
+                        JsonDeserialize<List<WakeOnLanInterfaceDto>>(
                             wakeOnLanInterfacesJson)
-                        ?? new System.Collections.Generic.List<ClientSockets.WakeOnLanInterfaceDto>();
-                    foreach (ClientSockets.WakeOnLanInterfaceDto wakeDiagnostic in wakeDiagnostics) {
+                        ?? new List<WakeOnLanInterfaceDto>();
+                    foreach (WakeOnLanInterfaceDto wakeDiagnostic in wakeDiagnostics) {
                         AppendBrokerRegistrationLog(
                             "ClientSockets.SendControlRegisterAsync",
                             "WOL interface | name=" + SafeLogText(wakeDiagnostic.Name, 160) +
                             " | type=" + SafeLogText(wakeDiagnostic.InterfaceType, 80) +
                             " | mac=" + SafeLogText(wakeDiagnostic.MacAddress, 40) +
                             " | ipv4=" + SafeLogText(wakeDiagnostic.IPv4, 80) +
-                            " | prefix=" + wakeDiagnostic.PrefixLength.ToString(System.Globalization.CultureInfo.InvariantCulture) +
+                            " | prefix=" + wakeDiagnostic.PrefixLength.ToString(CultureInfo.InvariantCulture) +
                             " | network=" + SafeLogText(wakeDiagnostic.NetworkAddress, 80) +
                             " | broadcast=" + SafeLogText(wakeDiagnostic.BroadcastAddress, 80) +
                             " | gatewayIpv4=" + SafeLogText(wakeDiagnostic.GatewayIPv4, 80) +
@@ -310,7 +327,7 @@ namespace ClientService {
                             " | wakeEligible=" + wakeDiagnostic.WakeEligible.ToString() +
                             " | relayEligible=" + wakeDiagnostic.RelayEligible.ToString());
                     }
-                } catch (System.Exception wakeDiagnosticsEx) {
+                } catch (Exception wakeDiagnosticsEx) {
                     AppendBrokerRegistrationLog(
                         "ClientSockets.SendControlRegisterAsync",
                         "failed to log WOL interface details | error=" + SafeLogText(wakeDiagnosticsEx.Message, 240));
@@ -338,7 +355,7 @@ namespace ClientService {
                     " | arch=" + SafeLogText(arch, 80) +
                     " | internalIp=" + SafeLogText(internalIp, 80) +
                     " | agentVersion=" + SafeLogText(agentVersion, 80) +
-                    " | wolInterfacesChars=" + wakeOnLanInterfacesJson.Length.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                    " | wolInterfacesChars=" + wakeOnLanInterfacesJson.Length.ToString(CultureInfo.InvariantCulture));
                 if (!string.IsNullOrWhiteSpace(payloadClientId)) {
                     ClientId = payloadClientId;
                 }
@@ -372,15 +389,15 @@ namespace ClientService {
                     "ClientSockets.SendControlRegisterAsync",
                     "sending DeviceHello packet | payloadFieldCount=" + payloadFields.Length.ToString() +
                     " | payloadChars=" + payload.Length.ToString() +
-                    " | payloadBytes=" + System.Text.Encoding.UTF8.GetByteCount(payload).ToString() +
+                    " | payloadBytes=" + Encoding.UTF8.GetByteCount(payload).ToString() +
                     " | packetClientIdField=" + SafeLogText(ClientId ?? string.Empty, 160) +
                     " | packetClientIdPresent=" + (!string.IsNullOrWhiteSpace(ClientId)).ToString());
                 await SendPacketAsync(false, "DeviceHello", payload, ct).ConfigureAwait(false);
                 AppendBrokerRegistrationLog("ClientSockets.SendControlRegisterAsync", "DeviceHello packet send completed");
-            } catch (System.OperationCanceledException) {
+            } catch (OperationCanceledException) {
                 AppendBrokerRegistrationLog("ClientSockets.SendControlRegisterAsync", "cancelled");
                 throw;
-            } catch (System.Exception ex) {
+            } catch (Exception ex) {
                 AppendBrokerRegistrationLog("ClientSockets.SendControlRegisterAsync", "failed | error=" + DescribeException(ex));
                 throw;
             } finally {
@@ -389,7 +406,7 @@ namespace ClientService {
             }
         }
         
-        private async System.Threading.Tasks.Task SendDataRegisterAsync(System.Threading.CancellationToken ct) {
+        private async Task SendDataRegisterAsync(CancellationToken ct) {
             try {
                 AppendBrokerRegistrationLog(
                     "ClientSockets.SendDataRegisterAsync",
@@ -399,31 +416,30 @@ namespace ClientService {
                     " | " + DescribeSocketState(true));
                 if (string.IsNullOrWhiteSpace(ClientId) ||
                     string.IsNullOrWhiteSpace(_deviceSessionToken) ||
-                    _deviceSessionTokenExpiresUtc <= System.DateTime.UtcNow) {
-                    throw new System.InvalidOperationException(
+                    _deviceSessionTokenExpiresUtc <= DateTime.UtcNow) {
+                    throw new InvalidOperationException(
                         "Cannot register the Windows data socket before a valid device session token is available.");
                 }
 
-                string payload = _deviceSessionToken;
-                await SendPacketAsync(true, "DeviceDataRegister", payload, ct).ConfigureAwait(false);
+                await SendPacketAsync(true, "DeviceDataRegister", _deviceSessionToken, ct).ConfigureAwait(false);
                 AppendBrokerRegistrationLog("ClientSockets.SendDataRegisterAsync", "DeviceDataRegister packet send completed");
-            } catch (System.OperationCanceledException) {
+            } catch (OperationCanceledException) {
                 AppendBrokerRegistrationLog("ClientSockets.SendDataRegisterAsync", "cancelled");
                 throw;
-            } catch (System.Exception ex) {
+            } catch (Exception ex) {
                 AppendBrokerRegistrationLog("ClientSockets.SendDataRegisterAsync", "failed | error=" + DescribeException(ex));
                 throw;
             }
         }
 
-        public static System.Collections.Generic.List<ClientSockets.BrokerDeviceRow> GetCachedBrokerDeviceList(out System.DateTime cachedUtc) {
+        public static List<BrokerDeviceRow> GetCachedBrokerDeviceList(out DateTime cachedUtc) {
             lock (_brokerDeviceListSync) {
                 cachedUtc = _brokerDeviceListUtc;
                 return _brokerDeviceList;
             }
         }
 
-        public static bool TryGetCachedBrokerWakeOnLanStatus(string clientId, out ClientSockets.BrokerWakeOnLanRow row) {
+        public static bool TryGetCachedBrokerWakeOnLanStatus(string clientId, out BrokerWakeOnLanRow row) {
             row = null;
             clientId = (clientId ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(clientId)) {
@@ -435,10 +451,10 @@ namespace ClientService {
             }
         }
 
-        public async System.Threading.Tasks.Task RequestCompanyDeviceListAsync(System.Threading.CancellationToken ct) {
+        public async Task RequestCompanyDeviceListAsync(CancellationToken ct) {
             try {
                 await SendPacketAsync(false, "CompanyDeviceListRequest", string.Empty, ct).ConfigureAwait(false);
-            } catch (System.Exception ex) {
+            } catch (Exception ex) {
                 AppendBrokerRegistrationLog(
                     "ClientSockets.RequestCompanyDeviceListAsync",
                     "device list request send failed | error=" + ex.GetType().FullName + ": " + ex.Message);
@@ -461,13 +477,13 @@ namespace ClientService {
             }
         }
 
-        public async System.Threading.Tasks.Task SetCompanyDevicePresenceSubscriptionAsync(
+        public async Task SetCompanyDevicePresenceSubscriptionAsync(
             bool enabled,
-            System.Threading.CancellationToken ct) {
+            CancellationToken ct) {
             lock (_companyDevicePresenceSubscriptionSync) {
                 _companyDevicePresenceSubscriptionDesired = enabled;
                 if (!enabled) {
-                    _lastCompanyDevicePresenceSubscriptionSentUtc = System.DateTime.MinValue;
+                    _lastCompanyDevicePresenceSubscriptionSentUtc = DateTime.MinValue;
                 }
             }
 
@@ -484,11 +500,11 @@ namespace ClientService {
                 if (enabled) {
                     lock (_companyDevicePresenceSubscriptionSync) {
                         if (_companyDevicePresenceSubscriptionDesired) {
-                            _lastCompanyDevicePresenceSubscriptionSentUtc = System.DateTime.UtcNow;
+                            _lastCompanyDevicePresenceSubscriptionSentUtc = DateTime.UtcNow;
                         }
                     }
                 }
-            } catch (System.Exception ex) {
+            } catch (Exception ex) {
                 AppendBrokerRegistrationLog(
                     "ClientSockets.SetCompanyDevicePresenceSubscriptionAsync",
                     "presence subscription update failed | enabled=" + enabled.ToString() +
@@ -496,9 +512,9 @@ namespace ClientService {
             }
         }
 
-        public async System.Threading.Tasks.Task RenewCompanyDevicePresenceSubscriptionAsync(
-            System.Threading.CancellationToken ct) {
-            System.DateTime nowUtc = System.DateTime.UtcNow;
+        public async Task RenewCompanyDevicePresenceSubscriptionAsync(
+            CancellationToken ct) {
+            DateTime nowUtc = DateTime.UtcNow;
             lock (_companyDevicePresenceSubscriptionSync) {
                 if (!_companyDevicePresenceSubscriptionDesired ||
                     nowUtc - _lastCompanyDevicePresenceSubscriptionSentUtc < CompanyDevicePresenceSubscriptionRenewInterval) {
@@ -513,11 +529,11 @@ namespace ClientService {
             await SetCompanyDevicePresenceSubscriptionAsync(true, ct).ConfigureAwait(false);
         }
 
-        public async System.Threading.Tasks.Task PauseCompanyDevicePresenceSubscriptionAsync(System.Threading.CancellationToken ct) {
+        public async Task PauseCompanyDevicePresenceSubscriptionAsync(CancellationToken ct) {
             bool shouldPause;
             lock (_companyDevicePresenceSubscriptionSync) {
                 shouldPause = _companyDevicePresenceSubscriptionDesired;
-                _lastCompanyDevicePresenceSubscriptionSentUtc = System.DateTime.MinValue;
+                _lastCompanyDevicePresenceSubscriptionSentUtc = DateTime.MinValue;
             }
 
             if (!shouldPause || !CanSendCompanyPresenceSubscriptionNow()) {
@@ -530,10 +546,10 @@ namespace ClientService {
             }
         }
 
-        public async System.Threading.Tasks.Task RequestCompanyWakeOnLanStatusAsync(System.Threading.CancellationToken ct) {
-            System.DateTime nowUtc = System.DateTime.UtcNow;
+        public async Task RequestCompanyWakeOnLanStatusAsync(CancellationToken ct) {
+            DateTime nowUtc = DateTime.UtcNow;
             lock (_companyWakeOnLanStatusRequestSync) {
-                if (_lastCompanyWakeOnLanStatusRequestUtc != System.DateTime.MinValue &&
+                if (_lastCompanyWakeOnLanStatusRequestUtc != DateTime.MinValue &&
                     nowUtc - _lastCompanyWakeOnLanStatusRequestUtc < CompanyWakeOnLanStatusRequestInterval) {
                     return;
                 }
@@ -546,9 +562,9 @@ namespace ClientService {
                 AppendBrokerRegistrationLog(
                     "ClientSockets.RequestCompanyWakeOnLanStatusAsync",
                     "WOL status request sent | proofBoundary=client-broker-wol-status-request-sent");
-            } catch (System.Exception ex) {
+            } catch (Exception ex) {
                 lock (_companyWakeOnLanStatusRequestSync) {
-                    _lastCompanyWakeOnLanStatusRequestUtc = System.DateTime.MinValue;
+                    _lastCompanyWakeOnLanStatusRequestUtc = DateTime.MinValue;
                 }
 
                 AppendBrokerRegistrationLog(
@@ -557,19 +573,19 @@ namespace ClientService {
             }
         }
 
-        private static bool TryParseServerRequestedRetrySeconds(System.Exception ex, out int seconds) {
+        private static bool TryParseServerRequestedRetrySeconds(Exception ex, out int seconds) {
             seconds = 0;
-            for (System.Exception current = ex; current != null; current = current.InnerException) {
+            for (Exception current = ex; current != null; current = current.InnerException) {
                 string message = current.Message;
                 if (string.IsNullOrEmpty(message)) {
                     continue;
                 }
 
-                System.Text.RegularExpressions.Match match =
-                    System.Text.RegularExpressions.Regex.Match(
+                Match match =
+                    Regex.Match(
                         message,
                         "try\\s+again\\s+in\\s+(\\d{1,5})\\s*second",
-                        System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                        RegexOptions.IgnoreCase);
                 int parsed;
                 if (match.Success &&
                     int.TryParse(match.Groups[1].Value, out parsed) &&
@@ -597,14 +613,14 @@ namespace ClientService {
             _dataStream = null;
             _dataClient = null;
             _deviceSessionToken = string.Empty;
-            _deviceSessionTokenExpiresUtc = System.DateTime.MinValue;
+            _deviceSessionTokenExpiresUtc = DateTime.MinValue;
             ClientPass = string.Empty;
-            SupportCodeExpiresUtc = System.DateTime.MinValue;
-            System.Threading.Interlocked.Exchange(ref _lastControlReceiveTimestamp, 0L);
+            SupportCodeExpiresUtc = DateTime.MinValue;
+            Interlocked.Exchange(ref _lastControlReceiveTimestamp, 0L);
         }
 
         private void AbortActiveUpload(bool deleteTempFile) {
-            ClientSockets.IncomingUpload upload = null;
+            IncomingUpload upload = null;
             lock (_uploadStateLock) {
                 upload = _activeUpload;
                 _activeUpload = null;
@@ -619,7 +635,7 @@ namespace ClientService {
 
             if (deleteTempFile && !string.IsNullOrWhiteSpace(tempPath)) {
                 try {
-                    if (System.IO.File.Exists(tempPath)) System.IO.File.Delete(tempPath);
+                    if (File.Exists(tempPath)) File.Delete(tempPath);
                 } catch { }
             }
         }
@@ -627,27 +643,27 @@ namespace ClientService {
         private void BeginUpload(string targetPath, long expectedSize) {
             AbortActiveUpload(true);
 
-            if (string.IsNullOrWhiteSpace(targetPath)) throw new System.ArgumentException("Upload path is missing.", "targetPath");
+            if (string.IsNullOrWhiteSpace(targetPath)) throw new ArgumentException("Upload path is missing.", "targetPath");
 
-            string directory = System.IO.Path.GetDirectoryName(targetPath);
-            if (!string.IsNullOrWhiteSpace(directory) && !System.IO.Directory.Exists(directory)) {
-                System.IO.Directory.CreateDirectory(directory);
+            string directory = Path.GetDirectoryName(targetPath);
+            if (!string.IsNullOrWhiteSpace(directory) && !Directory.Exists(directory)) {
+                Directory.CreateDirectory(directory);
             }
 
             string tempPath = GetUploadTempPath(targetPath);
-            if (System.IO.File.Exists(tempPath)) System.IO.File.Delete(tempPath);
+            if (File.Exists(tempPath)) File.Delete(tempPath);
 
-            ClientSockets.IncomingUpload upload = new ClientSockets.IncomingUpload {
+            IncomingUpload upload = new IncomingUpload {
                 FilePath = targetPath,
                 TempPath = tempPath,
                 ExpectedSize = expectedSize,
                 ReceivedSize = 0,
                 NextChunkIndex = 0,
-                Stream = new System.IO.FileStream(
+                Stream = new FileStream(
                     tempPath,
-                    System.IO.FileMode.Create,
-                    System.IO.FileAccess.Write,
-                    System.IO.FileShare.None,
+                    FileMode.Create,
+                    FileAccess.Write,
+                    FileShare.None,
                     SendChunk,
                     true)
             };
@@ -655,31 +671,31 @@ namespace ClientService {
             lock (_uploadStateLock) { _activeUpload = upload; }
         }
 
-        private async System.Threading.Tasks.Task AppendUploadChunkAsync(int chunkIndex, string chunkBase64, System.Threading.CancellationToken ct) {
-            ClientSockets.IncomingUpload upload;
+        private async Task AppendUploadChunkAsync(int chunkIndex, string chunkBase64, CancellationToken ct) {
+            IncomingUpload upload;
             lock (_uploadStateLock) { upload = _activeUpload; }
-            if (upload == null) throw new System.InvalidOperationException("UploadChunk received without an active upload.");
+            if (upload == null) throw new InvalidOperationException("UploadChunk received without an active upload.");
             if (chunkIndex != upload.NextChunkIndex) {
-                throw new System.InvalidOperationException(string.Format("Unexpected upload chunk index {0}. Expected {1}.", chunkIndex, upload.NextChunkIndex));
+                throw new InvalidOperationException(string.Format("Unexpected upload chunk index {0}. Expected {1}.", chunkIndex, upload.NextChunkIndex));
             }
 
-            byte[] data = System.Convert.FromBase64String(chunkBase64);
+            byte[] data = Convert.FromBase64String(chunkBase64);
             await upload.Stream.WriteAsync(data, 0, data.Length, ct).ConfigureAwait(false);
             upload.ReceivedSize += data.Length;
             upload.NextChunkIndex++;
         }
 
-        private async System.Threading.Tasks.Task<string> CompleteUploadAsync(System.Threading.CancellationToken ct) {
-            ClientSockets.IncomingUpload upload;
+        private async Task<string> CompleteUploadAsync(CancellationToken ct) {
+            IncomingUpload upload;
             lock (_uploadStateLock) {
                 upload = _activeUpload;
                 _activeUpload = null;
             }
-            if (upload == null) throw new System.InvalidOperationException("UploadComplete received without an active upload.");
+            if (upload == null) throw new InvalidOperationException("UploadComplete received without an active upload.");
 
             try {
                 if (upload.ExpectedSize >= 0 && upload.ReceivedSize != upload.ExpectedSize) {
-                    throw new System.IO.InvalidDataException(string.Format(
+                    throw new InvalidDataException(string.Format(
                         "Upload size mismatch. Expected {0} bytes but received {1} bytes.",
                         upload.ExpectedSize,
                         upload.ReceivedSize));
@@ -688,14 +704,14 @@ namespace ClientService {
                 await upload.Stream.FlushAsync(ct).ConfigureAwait(false);
                 upload.Dispose();
 
-                if (System.IO.File.Exists(upload.FilePath)) System.IO.File.Delete(upload.FilePath);
-                System.IO.File.Move(upload.TempPath, upload.FilePath);
+                if (File.Exists(upload.FilePath)) File.Delete(upload.FilePath);
+                File.Move(upload.TempPath, upload.FilePath);
                 return upload.FilePath;
             } catch {
                 try { upload.Dispose(); } catch { }
                 try {
-                    if (!string.IsNullOrWhiteSpace(upload.TempPath) && System.IO.File.Exists(upload.TempPath)) {
-                        System.IO.File.Delete(upload.TempPath);
+                    if (!string.IsNullOrWhiteSpace(upload.TempPath) && File.Exists(upload.TempPath)) {
+                        File.Delete(upload.TempPath);
                     }
                 } catch { }
                 throw;

@@ -187,9 +187,9 @@ namespace ClientService
         /// that calls SendPacketAsync on the control channel, so its packets pass the same
         /// sensitive/plain gate and encryption as everything else.
         /// </summary>
-        public ClientSockets(Service MainService)
+        public ClientSockets(Service service)
         {
-            _service = MainService;
+            _service = service;
             _deviceIdentity = DeviceIdentityStore.LoadOrCreate();
             _patchManager = new WindowsPatchManager(
                 (command, payload, token) => SendPacketAsync(false, command, payload, token),
@@ -248,13 +248,13 @@ namespace ClientService
         /// little-endian on x86/x64 Windows, then UTF-8 "command|ClientId|base64(params)". Verbose
         /// trace logging runs only for commands that IsBrokerRegistrationTraceCommand selects.
         /// </summary>
-        private async Task SendPacketAsync(bool useDataChannel, string command, string newParams, CancellationToken ct)
+        private async Task SendPacketAsync(bool useDataChannel, string command, string parameters, CancellationToken ct)
         {
             string originalCommand = command ?? string.Empty;
             bool traceCommand = IsBrokerRegistrationTraceCommand(originalCommand);
             if (traceCommand)
             {
-                AppendBrokerRegistrationLog("ClientSockets.SendPacketAsync", "waiting for writable stream | originalCommand=" + SafeLogText(originalCommand, 120) + " | useDataChannel=" + useDataChannel + " | paramsChars=" + (newParams ?? string.Empty).Length + " | paramsBytes=" + Encoding.UTF8.GetByteCount(newParams ?? string.Empty) + " | " + DescribeSocketState(useDataChannel));
+                AppendBrokerRegistrationLog("ClientSockets.SendPacketAsync", "waiting for writable stream | originalCommand=" + SafeLogText(originalCommand, 120) + " | useDataChannel=" + useDataChannel + " | paramsChars=" + (parameters ?? string.Empty).Length + " | paramsBytes=" + Encoding.UTF8.GetByteCount(parameters ?? string.Empty) + " | " + DescribeSocketState(useDataChannel));
             }
 
             Stream? stream;
@@ -275,7 +275,7 @@ namespace ClientService
             }
 
             string outboundCommand = command ?? string.Empty;
-            string outboundParams = newParams ?? string.Empty;
+            string outboundParams = parameters ?? string.Empty;
 
             try
             {
@@ -313,7 +313,7 @@ namespace ClientService
                         " | useDataChannel=" + useDataChannel +
                         " | clientIdField=" + SafeLogText(ClientId, 160) +
                         " | clientIdPresent=" + (!string.IsNullOrWhiteSpace(ClientId)) +
-                        " | rawParamsChars=" + (newParams ?? string.Empty).Length +
+                        " | rawParamsChars=" + (parameters ?? string.Empty).Length +
                         " | outboundParamsChars=" + outboundParams.Length +
                         " | base64Chars=" + base64.Length +
                         " | payloadBytes=" + payload.Length);
@@ -334,7 +334,7 @@ namespace ClientService
                 // synchronous, because an await cannot run inside a lock.
                 lock (writeLock)
                 {
-                    stream.Write(lenBytes, 0, 4);
+                    stream.Write(lenBytes, 0, HeaderSize);
                     int offset = 0;
                     while (offset < payload.Length)
                     {
@@ -386,10 +386,10 @@ namespace ClientService
         /// When forceDataChannel is null, IsDataChannelPayload picks the channel from the command
         /// and parameters, and true or false overrides that choice.
         /// </summary>
-        public async Task SendDataToTechnicianAsync(string command, string newParams, CancellationToken ct, bool? forceDataChannel = null)
+        public async Task SendDataToTechnicianAsync(string command, string parameters, CancellationToken ct, bool? forceDataChannel = null)
         {
-            bool useDataChannel = forceDataChannel ?? IsDataChannelPayload(command, newParams);
-            await SendPacketAsync(useDataChannel, command, newParams, ct).ConfigureAwait(false);
+            bool useDataChannel = forceDataChannel ?? IsDataChannelPayload(command, parameters);
+            await SendPacketAsync(useDataChannel, command, parameters, ct).ConfigureAwait(false);
         }
 
         /// <summary>
@@ -487,7 +487,7 @@ namespace ClientService
         private static async Task ConnectBrokerTcpClientAsync(TcpClient client, string host, int port, CancellationToken ct)
         {
             Task connectTask = client.ConnectAsync(host, port);
-            Task timeoutTask = Task.Delay(15000, ct);
+            Task timeoutTask = Task.Delay(BrokerConnectTimeoutMs, ct);
 
             Task completed = await Task.WhenAny(connectTask, timeoutTask).ConfigureAwait(false);
             if (completed != connectTask)
@@ -548,8 +548,8 @@ namespace ClientService
             RemoteViewerLog.Info("ClientSockets.Start", "broker connection worker starting");
             lock (_lifecycleLock)
             {
-                AppendBrokerRegistrationLog("ClientSockets.Start", "called | socketsNull=" + (_sockets == null) + " | socketsCompleted=" + (_sockets != null && _sockets.IsCompleted));
-                if (_sockets != null && !_sockets.IsCompleted)
+                AppendBrokerRegistrationLog("ClientSockets.Start", "called | socketsNull=" + (_connectionLoopTask == null) + " | socketsCompleted=" + (_connectionLoopTask != null && _connectionLoopTask.IsCompleted));
+                if (_connectionLoopTask != null && !_connectionLoopTask.IsCompleted)
                 {
                     AppendBrokerRegistrationLog("ClientSockets.Start", "ignored because sockets task is already running");
                     return;
@@ -557,7 +557,7 @@ namespace ClientService
 
                 _cts = new CancellationTokenSource();
                 AppendBrokerRegistrationLog("ClientSockets.Start", "starting StartSocketsAndConnect task");
-                _sockets = Task.Run(() => StartSocketsAndConnect(_cts.Token));
+                _connectionLoopTask = Task.Run(() => StartSocketsAndConnect(_cts.Token));
             }
         }
 
@@ -584,7 +584,7 @@ namespace ClientService
                     null,
                     System.Security.Authentication.SslProtocols.Tls12 | System.Security.Authentication.SslProtocols.Tls13,
                     true);
-                Task timeoutTask = Task.Delay(15000, ct);
+                Task timeoutTask = Task.Delay(BrokerTlsTimeoutMs, ct);
 
                 Task completed = await Task.WhenAny(authenticateTask, timeoutTask).ConfigureAwait(false);
                 if (completed != authenticateTask)

@@ -298,7 +298,7 @@ namespace ClientService
             Stream stream;
             TcpClient dataClient;
             Stream dataStream;
-            Task sockets;
+            Task connectionLoopTask;
             Task controlReceiver;
             Task dataReceiver;
             // All fields are read and cleared in one critical section. No other code holding the
@@ -311,7 +311,7 @@ namespace ClientService
                 stream = _stream;
                 dataClient = _dataClient;
                 dataStream = _dataStream;
-                sockets = _sockets;
+                connectionLoopTask = _connectionLoopTask;
                 controlReceiver = _controlReceiver;
                 dataReceiver = _dataReceiver;
                 _cts = null;
@@ -319,7 +319,7 @@ namespace ClientService
                 _stream = null;
                 _dataClient = null;
                 _dataStream = null;
-                _sockets = null;
+                _connectionLoopTask = null;
                 _controlReceiver = null;
                 _dataReceiver = null;
             }
@@ -341,7 +341,7 @@ namespace ClientService
             // surface as AggregateException and are swallowed.
             try { controlReceiver?.Wait(2000); } catch { }
             try { dataReceiver?.Wait(2000); } catch { }
-            try { sockets?.Wait(2000); } catch { }
+            try { connectionLoopTask?.Wait(2000); } catch { }
             RemoteViewerLog.Info("ClientSockets.Stop", "broker connection worker stopped");
         }
 

@@ -58,7 +58,7 @@ namespace ClientService
         /// can signal and await the socket loop and both receivers.
         /// </summary>
         private CancellationTokenSource _cts;
-        private Task _sockets;
+        private Task _connectionLoopTask;
         private Task _controlReceiver;
         private Task _dataReceiver;
         /// <summary>
@@ -78,7 +78,7 @@ namespace ClientService
         /// ProgramData folder under the system drive root, then a ProgramData folder under the C
         /// drive root. It then appends RemoteViewer\Logs and ensures the folder exists.
         /// CreateDirectory does nothing when the folder already exists but can still throw, for
-        /// example when access is denied. The only shown caller wraps this in its own try block.
+        /// example when access is denied. The only caller, AppendBrokerRegistrationLog, wraps this in its own try block.
         /// </summary>
         private static string GetRemoteViewerProgramDataLogRoot()
         {
@@ -130,7 +130,7 @@ namespace ClientService
         {
             // The check runs before any formatting or file I/O, so when verbose logging is off the
             // call costs almost nothing.
-            if (!global::RemoteViewerService.RemoteViewerLog.IsEnabled(RemoteViewerLogLevel.Verbose))
+            if (!RemoteViewerLog.IsEnabled(RemoteViewerLogLevel.Verbose))
                 return;
 
             try
@@ -188,7 +188,7 @@ namespace ClientService
 
                 try
                 {
-                    global::RemoteViewerService.RemoteViewerLog.Verbose(source, message);
+                    RemoteViewerLog.Verbose(source, message);
                 }
                 catch
                 {
@@ -637,9 +637,8 @@ namespace ClientService
                     return latest;
 
                 var session = _e2eeSessions.Values
-                    .Where(kvp => string.Equals(kvp.TechSessionId, techSessionId, StringComparison.OrdinalIgnoreCase))
-                    .OrderByDescending(kvp => kvp.LastUsedUtc)
-                    .Select(kvp => kvp)
+                    .Where(s => string.Equals(s.TechSessionId, techSessionId, StringComparison.OrdinalIgnoreCase))
+                    .OrderByDescending(s => s.LastUsedUtc)
                     .FirstOrDefault();
                 if (session != null)
                 {
