@@ -92,7 +92,7 @@ namespace ClientService
                 AppendBrokerRegistrationLog(
                     "ClientSockets.SendFileToTechnicianAsync",
                     "download-abort-honored: stopped streaming after DownloadAbort from viewer | transferId=" + transferId +
-                    " | proofBoundary=windows-service-w4-download-abort-honored");
+                    " | proofBoundary=windows-service-download-abort-honored");
             }
             catch (Exception ex) { await SendFileErrorToTechnicianAsync(sendingTechId, ex.Message, ct).ConfigureAwait(false); }
             finally
@@ -132,7 +132,7 @@ namespace ClientService
                 "download-abort-request: applied viewer DownloadAbort to in-flight host download" +
                 " | transferId=" + transferId +
                 " | matchedActiveTransfer=" + aborted +
-                " | proofBoundary=windows-service-w4-download-abort-request");
+                " | proofBoundary=windows-service-download-abort-request");
         }
 
 

@@ -473,7 +473,7 @@ namespace ClientService
                     var digest = sha.ComputeHash(keyBytes);
                     try
                     {
-                        var builder = new System.Text.StringBuilder(digest.Length * 2);
+                        var builder = new StringBuilder(digest.Length * 2);
                         for (int i = 0; i < digest.Length; i++)
                         {
                             builder.Append(digest[i].ToString("x2"));

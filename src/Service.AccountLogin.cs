@@ -1,3 +1,9 @@
+/*
+ * The App's account sign-in over the pipe: the password step and the two-factor step against the
+ * portal, the expiry of a pending login, the automatic login at startup, the error replies and
+ * cancelling a pending login. Also the service's display version and the clipboard paste shortcut
+ * sent as key presses through the screen input route.
+ */
 using System;
 using System.Globalization;
 using System.Linq;
@@ -447,25 +453,25 @@ namespace ClientService
         internal static string GetServiceDisplayVersion()
         {
             Assembly assembly = typeof(Service).Assembly;
-            AssemblyInformationalVersionAttribute informational = assembly
+            AssemblyInformationalVersionAttribute informationalVersionAttribute = assembly
                 .GetCustomAttributes(typeof(AssemblyInformationalVersionAttribute), false)
                 .OfType<AssemblyInformationalVersionAttribute>()
                 .FirstOrDefault();
-            AssemblyMetadataAttribute revision = assembly
+            AssemblyMetadataAttribute versionCodeAttribute = assembly
                 .GetCustomAttributes(typeof(AssemblyMetadataAttribute), false)
                 .OfType<AssemblyMetadataAttribute>()
                 .FirstOrDefault(attribute => string.Equals(attribute.Key, "RemoteViewerVersionCode", StringComparison.OrdinalIgnoreCase));
-            string visible = informational != null ? (informational.InformationalVersion ?? string.Empty).Trim() : string.Empty;
-            string canonical = revision != null ? (revision.Value ?? string.Empty).Trim() : string.Empty;
-            if (string.IsNullOrWhiteSpace(visible))
+            string informationalVersion = informationalVersionAttribute != null ? (informationalVersionAttribute.InformationalVersion ?? string.Empty).Trim() : string.Empty;
+            string versionCode = versionCodeAttribute != null ? (versionCodeAttribute.Value ?? string.Empty).Trim() : string.Empty;
+            if (string.IsNullOrWhiteSpace(informationalVersion))
             {
                 Version fallback = assembly.GetName().Version;
-                visible = fallback != null ? fallback.ToString() : string.Empty;
+                informationalVersion = fallback != null ? fallback.ToString() : string.Empty;
             }
 
-            if (string.IsNullOrWhiteSpace(canonical)) return visible;
-            if (string.IsNullOrWhiteSpace(visible)) return canonical;
-            return canonical + "." + visible.TrimStart('.');
+            if (string.IsNullOrWhiteSpace(versionCode)) return informationalVersion;
+            if (string.IsNullOrWhiteSpace(informationalVersion)) return versionCode;
+            return versionCode + "." + informationalVersion.TrimStart('.');
         }
 
         private async Task SendClipboardPasteShortcutThroughSessionHelperAsync(string techId, CancellationToken ct)
