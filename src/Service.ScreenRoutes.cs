@@ -470,9 +470,9 @@ namespace ClientService
             {
                 DateTime idleNowUtc = DateTime.UtcNow;
                 string idleForceUntil;
-                // Example: the user is not logged in and unlocked at 12:00:00, so Helper is
-                // forced until 12:00:08. When the user is, the value is null and the
-                // existing force window is left unchanged.
+                // Example: at 12:00:00 no user is logged in, or the session is locked, so Helper
+                // is forced until 12:00:08. When a user is logged in and the session is unlocked,
+                // the value is null and the existing force window is left unchanged.
                 var forceUntilUtc = IsLoggedInAndUnlocked() ? (DateTime?)null : idleNowUtc.AddSeconds(8);
                 // The force window is written and read back under the lock, so the trace shows the
                 // value actually stored.
